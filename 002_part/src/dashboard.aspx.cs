@@ -1,0 +1,46 @@
+using System;
+using System.Data;
+
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+public partial class Dashboard : MyDataPage
+{
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        // Grids bind only on the first request, and postbacks keep them through view state. With
+        // no Agent_Name in session, every grid stays empty.
+        if (!Page.IsPostBack && (Session["Agent_Name"] != null))
+        {
+            // Single quotes are doubled so the name stays inside the SQL string literal.
+            DataTable dt = FunctionClassObj.GetData("exec GET_QA_DASHBOARD '" + Session["Agent_Name"].ToString().Replace("'", "''") + "' ");
+            grdDashboard.DataSource = dt;
+            grdDashboard.DataBind();
+            DataTable dt1 = FunctionClassObj.GetData("exec get_QA_Dashboard_Month '" + Session["Agent_Name"].ToString().Replace("'", "''") + "' ");
+            grdDashboard1.DataSource = dt1;
+            grdDashboard1.DataBind();
+            DataTable dt2 = FunctionClassObj.GetData("exec get_QA_Dashboard_week '" + Session["Agent_Name"].ToString().Replace("'", "''") + "' ");
+            grdDashboard2.DataSource = dt2;
+            grdDashboard2.DataBind();
+            // PID must be in session whenever Agent_Name is, or ToString throws here.
+            gvAgentDial.DataSource = FunctionClassObj.GetData("exec QA_AgentDashboard '" + Session["PID"].ToString().Replace("'", "''") + "','" + Session["Agent_Name"].ToString().Replace("'", "''") + "'");
+            gvAgentDial.DataBind();
+        }
+    }
+    protected void lnkAudio_Click(object sender, EventArgs e)
+    {
+        // The sender must be a Button. Its ToolTip holds the phone number and its CommandArgument
+        // holds the serial number.
+        Button eventHandler = (Button)sender;
+        Session["Phone_No"] = eventHandler.ToolTip;
+        Session["SrNo"] = eventHandler.CommandArgument.ToString();
+    }
+    protected void btnRefresh_Click(object sender, EventArgs e)
+    {
+        // Only the dial grid is rebound. It sits in the UpdatePanel, so the score grids stay as
+        // they are.
+        gvAgentDial.DataSource = FunctionClassObj.GetData("exec QA_AgentDashboard '" + Session["PID"].ToString().Replace("'", "''") + "','" + Session["Agent_Name"].ToString().Replace("'", "''") + "'");
+        gvAgentDial.DataBind();
+    }
+}
