@@ -37,9 +37,9 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
     {
         get { return (System.Web.Profile.DefaultProfile)Context.Profile; }
     }
-    protected new ASP.global_asax ApplicationInstance
+    protected new Global ApplicationInstance
     {
-        get { return (ASP.global_asax)Context.ApplicationInstance; }
+        get { return (Global)Context.ApplicationInstance; }
     }
 
     protected void Page_Load(object sender, EventArgs e)
