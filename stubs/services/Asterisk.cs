@@ -1,0 +1,4 @@
+static class Asterisk
+{
+    public static void Start(int port) { }
+}

@@ -1,0 +1,6 @@
+using System.Net;
+
+static class Registration
+{
+    public static void Handle(HttpListenerContext context) { context.Response.StatusCode = 501; }
+}
