@@ -14,7 +14,15 @@
         <asp:UpdatePanel ID="UpdatePanel1" runat="server">
             <ContentTemplate>
                 <asp:Button ID="btnRefresh" runat="server" Text="Refresh" OnClick="btnRefresh_Click" />
-                <asp:GridView ID="gvAgentDial" runat="server" />
+                <asp:GridView ID="gvAgentDial" runat="server">
+                    <Columns>
+                        <asp:TemplateField>
+                            <ItemTemplate>
+                                <asp:Button ID="lnkAudio" runat="server" ToolTip='<%# Eval("Phone_No") %>' CommandArgument='<%# Eval("SrNo") %>' OnClick="lnkAudio_Click" Text="Audio" />
+                            </ItemTemplate>
+                        </asp:TemplateField>
+                    </Columns>
+                </asp:GridView>
             </ContentTemplate>
         </asp:UpdatePanel>
     </form>

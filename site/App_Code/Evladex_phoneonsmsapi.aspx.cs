@@ -109,7 +109,7 @@ public class Evladex_phoneonsmsapi : System.Web.UI.Page
                 ///SSL 3 and TLS 1.0 protocol, but TLS 1.1 and 1.2 were added in .NET 4.5 
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls
                                                         | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://c4c.phonon.in/BulkSMS/XMLSend");
+                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["PhoneOnUrl"]);
                     httpWebRequest.Method = "POST";
                     httpWebRequest.ContentType = "application/xml";
 

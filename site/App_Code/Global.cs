@@ -8,5 +8,6 @@ public class Global : HttpApplication
 {
     protected void Application_Start(object sender, EventArgs e)
     {
+        ReadFromSql.CallTask();
     }
 }

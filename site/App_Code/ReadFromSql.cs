@@ -277,7 +277,7 @@ public class ReadFromSql : Hub
                 Int32 bytesRec;
                 try
                 {
-                    sender.Connect(IPAddress.Parse("192.168.1.14"), 5039);
+                    sender.Connect(IPAddress.Parse(ConfigurationManager.AppSettings["AsteriskHost"]), 5039);
 
                     if (sender.Connected)
                     {
@@ -286,7 +286,7 @@ public class ReadFromSql : Hub
                         {
                             if(!sender.Connected)
                             {
-                                sender.Connect(IPAddress.Parse("192.168.1.14"), 5039);
+                                sender.Connect(IPAddress.Parse(ConfigurationManager.AppSettings["AsteriskHost"]), 5039);
                             }
                             bytesRec = sender.Receive(bytes);
                             String responceMsg = Encoding.ASCII.GetString(bytes, 0, bytesRec);
@@ -299,7 +299,7 @@ public class ReadFromSql : Hub
                                 byte[] sentbytes = Encoding.ASCII.GetBytes("PING\r\n");
                                 if (!sender.Connected)
                                 {
-                                    sender.Connect(IPAddress.Parse("192.168.1.14"), 5039);
+                                    sender.Connect(IPAddress.Parse(ConfigurationManager.AppSettings["AsteriskHost"]), 5039);
                                 }
                                 sender.Send(sentbytes);
                                 File.AppendAllText("D:\\asterisk" + DateTime.Now.ToString("ddMMyyyy") + ".txt", DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss") + " SEND PING " + Environment.NewLine);

@@ -1,0 +1,571 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using System.DirectoryServices;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Web;
+using System.Web.UI.WebControls;
+using Newtonsoft.Json;
+
+/// <summary>
+/// The pages' helper: data on the ConnectionString database, list binding, conversions, password
+/// hashes, the directory (LDAP) and the copy's registration.
+/// </summary>
+public class FunciotnClass
+{
+    private string sConnectionString = ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString;
+    private SqlCommand command;
+    public SqlConnection con;
+
+    #region Data
+    /// <summary>
+    /// function to open the connection.
+    /// </summary>
+    public void OpenConnection()
+    {
+        try
+        {
+            this.con = new SqlConnection(sConnectionString);
+            this.con.Open();
+        }
+        catch (SqlException sqlExp)
+        {
+            throw new Exception("Database Error: " + sqlExp.Message, sqlExp);
+        }
+        catch (Exception exp)
+        {
+            throw new Exception("Application Error: " + exp.Message, exp);
+        }
+    }
+
+    /// <summary>
+    /// function to close the connection.
+    /// </summary>
+    public void CloseConnection()
+    {
+        if (this.con != null && this.con.State != ConnectionState.Closed)
+        {
+            this.con.Close();
+            this.con.Dispose();
+        }
+    }
+
+    public DataTable GetData(string sqlString)
+    {
+        DataSet ds = GetDataSet(sqlString);
+        return ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+    }
+
+    /// <summary>
+    /// Every result set of the statement, one table each, in order.
+    /// </summary>
+    public DataSet GetDataSet(string sqlString)
+    {
+        this.OpenConnection();
+
+        SqlDataAdapter adapter = new SqlDataAdapter(sqlString, con);
+        DataSet resultSet = new DataSet();
+        try
+        {
+            adapter.Fill(resultSet);
+        }
+        catch (SqlException sqlExp)
+        {
+            throw new Exception("Database Error: " + sqlExp.Number + sqlExp.Message + " SQL STATEMENT :" + sqlString, sqlExp);
+        }
+        catch (Exception exp)
+        {
+            throw new Exception("Application Error: " + exp.Message + " SQL STATEMENT :" + sqlString, exp);
+        }
+        finally
+        {
+            adapter.Dispose();
+            this.CloseConnection();
+        }
+
+        return resultSet;
+    }
+
+    /// <summary>
+    /// Retries while SQL Server returns error 1205 (deadlock victim); a NULL or missing result
+    /// becomes an empty string.
+    /// </summary>
+    public string ExecuteScalarString(string sqlString)
+    {
+        bool flag = false;
+        string retval = null;
+
+        Random randomproc = new Random();
+        while (!(flag))
+        {
+            try
+            {
+                this.OpenConnection();
+                command = new SqlCommand(sqlString, con);
+                command.CommandTimeout = 0;
+                retval = Convert.ToString(command.ExecuteScalar());
+                flag = true;
+            }
+            catch (SqlException err)
+            {
+                if (err.Number == 1205)
+                {
+                    System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
+                }
+                else
+                {
+                    throw new Exception("Database Error: " + err.Message + " IN " + sqlString, err);
+                }
+            }
+            catch (Exception err)
+            {
+                throw new Exception("Application Error: " + err.Message + " IN " + sqlString, err);
+            }
+            finally
+            {
+                if (command != null) command.Dispose();
+                this.CloseConnection();
+            }
+        }
+        return retval;
+    }
+
+    /// <summary>
+    /// Same deadlock retry as ExecuteScalarString. A NULL result converts to 0.
+    /// </summary>
+    public int ExecuteScalar(string sqlString)
+    {
+        bool flag = false;
+        int retval = -1;
+        Random randomproc = new Random();
+        while (!(flag))
+        {
+            try
+            {
+                this.OpenConnection();
+                command = new SqlCommand(sqlString, con);
+                retval = Convert.ToInt32(command.ExecuteScalar());
+                flag = true;
+            }
+            catch (SqlException err)
+            {
+                if (err.Number == 1205)
+                {
+                    System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
+                }
+                else
+                {
+                    throw new Exception("Database Error: " + err.Message + " " + sqlString, err);
+                }
+            }
+            catch (Exception err)
+            {
+                throw new Exception("Application Error: " + err.Message + " " + sqlString, err);
+            }
+            finally
+            {
+                if (command != null) command.Dispose();
+                this.CloseConnection();
+            }
+        }
+        return retval;
+    }
+
+    /// <summary>
+    /// Runs a statement with its values as parameters, with the same deadlock retry; returns the
+    /// first column of the first row, or null when there is none.
+    /// </summary>
+    public object ExecuteScalarWithParameters(string sqlString, Dictionary<string, object> parameters)
+    {
+        Random randomproc = new Random();
+        while (true)
+        {
+            try
+            {
+                using (SqlConnection connection = new SqlConnection(sConnectionString))
+                using (SqlCommand cmd = new SqlCommand(sqlString, connection))
+                {
+                    foreach (KeyValuePair<string, object> parameter in parameters)
+                    {
+                        cmd.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
+                    }
+                    connection.Open();
+                    return cmd.ExecuteScalar();
+                }
+            }
+            catch (SqlException err)
+            {
+                if (err.Number != 1205)
+                {
+                    throw new Exception("Database Error: " + err.Message + " " + sqlString, err);
+                }
+                System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
+            }
+            catch (Exception err)
+            {
+                throw new Exception("Application Error: " + err.Message + " " + sqlString, err);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Executes a statement and returns the number of rows affected.
+    /// </summary>
+    public int ExecuteCommand(string sqlString)
+    {
+        bool flag = false;
+        int retval = -1;
+        Random randomproc = new Random();
+        while (!(flag))
+        {
+            try
+            {
+                this.OpenConnection();
+                command = new SqlCommand(sqlString, con);
+                retval = Convert.ToInt32(command.ExecuteNonQuery());
+                flag = true;
+            }
+            catch (SqlException err)
+            {
+                if (err.Number == 1205)
+                {
+                    System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
+                }
+                else
+                {
+                    throw new Exception("Database Error : " + err.Message + " in " + sqlString, err);
+                }
+            }
+            catch (Exception err)
+            {
+                throw new Exception("Application Error : " + err.Message + " in " + sqlString, err);
+            }
+            finally
+            {
+                if (command != null) command.Dispose();
+                this.CloseConnection();
+            }
+        }
+        return retval;
+    }
+
+    /// <summary>
+    /// Adds the column (with its default, filled into the rows already there) only when the table
+    /// lacks it, so an older database gets what the pages read.
+    /// </summary>
+    public void AddColumn(string TableName, string ColumnName, string DataType, string DefaultValue = null)
+    {
+        if (Convert.ToInt32(ExecuteScalarWithParameters("SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @TableName AND COLUMN_NAME = @ColumnName",
+            new Dictionary<string, object> { { "@TableName", TableName }, { "@ColumnName", ColumnName } })) == 0)
+        {
+            ExecuteCommand("ALTER TABLE [" + TableName + "] ADD [" + ColumnName + "] " + DataType +
+                (DefaultValue == null ? "" : " DEFAULT '" + DefaultValue.Replace("'", "''") + "' WITH VALUES"));
+        }
+    }
+    #endregion
+
+    #region Lists
+    /// <summary>
+    /// Fills the list from the statement (first column value, second text) after a leading
+    /// "--Select--" item.
+    /// </summary>
+    public void BindDropDown(ref DropDownList ddl, string sqlString)
+    {
+        BindList(ddl, sqlString);
+    }
+
+    public void BindListBox(ref ListBox lst, string sqlString)
+    {
+        BindList(lst, sqlString);
+    }
+
+    private void BindList(ListControl list, string sqlString)
+    {
+        DataTable dt = GetData(sqlString);
+        list.Items.Clear();
+        list.Items.Add(new ListItem("--Select--", "--Select--"));
+        foreach (DataRow dr in dt.Rows)
+        {
+            list.Items.Add(new ListItem(dr[1].ToString(), dr[0].ToString()));
+        }
+    }
+
+    /// <summary>
+    /// Selects the item of that value, or the leading "--Select--" item when there is none.
+    /// </summary>
+    public void SelectValue(ref DropDownList ddl, string value)
+    {
+        SelectListValue(ddl, value);
+    }
+
+    public void SelectValue(ref ListBox lst, string value)
+    {
+        SelectListValue(lst, value);
+    }
+
+    private void SelectListValue(ListControl list, string value)
+    {
+        list.ClearSelection();
+        ListItem item = list.Items.FindByValue(value ?? "");
+        if (item == null && list.Items.Count > 0)
+        {
+            item = list.Items[0];
+        }
+        if (item != null)
+        {
+            item.Selected = true;
+        }
+    }
+    #endregion
+
+    #region Conversions
+    /// <summary>
+    /// The number the text holds, or 0.
+    /// </summary>
+    public int StringToInt(string value)
+    {
+        int result;
+        return int.TryParse(value, out result) ? result : 0;
+    }
+
+    /// <summary>
+    /// "True"/"true" or a non-zero number is true; anything else false.
+    /// </summary>
+    public bool StringToBoolean(string value)
+    {
+        bool result;
+        return bool.TryParse(value, out result) ? result : StringToInt(value) != 0;
+    }
+
+    /// <summary>
+    /// StringToBoolean as text ("True"/"False"), for a HiddenField's Value.
+    /// </summary>
+    public string StringToBool(string value)
+    {
+        return StringToBoolean(value).ToString();
+    }
+
+    /// <summary>
+    /// Digits only, 10 to 15 of them.
+    /// </summary>
+    public bool IsPhoneNo(string value)
+    {
+        if (value == null || value.Length < 10 || value.Length > 15)
+        {
+            return false;
+        }
+        foreach (char c in value)
+        {
+            if (!char.IsDigit(c))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Substring that stops at the end of the text instead of throwing.
+    /// </summary>
+    public string SubString(string value, int startIndex, int length)
+    {
+        if (value == null || startIndex >= value.Length)
+        {
+            return "";
+        }
+        startIndex = Math.Max(startIndex, 0);
+        return value.Substring(startIndex, Math.Min(length, value.Length - startIndex));
+    }
+
+    /// <summary>
+    /// Upper-case hex SHA-256 of the text's UTF-8 bytes, as passwords are stored.
+    /// </summary>
+    public string GetHash(string value)
+    {
+        using (SHA256 sha = SHA256.Create())
+        {
+            return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(value ?? ""))).Replace("-", "");
+        }
+    }
+    #endregion
+
+    #region Product
+    public string DevelopedBy()
+    {
+        return "Fabrikam Systems";
+    }
+
+    public string SoftwareVersion()
+    {
+        return "Ver. " + GarleVia.UpdatesDetails.Last_UpdateOn_Date;
+    }
+    #endregion
+
+    #region Active Directory
+    /// <summary>
+    /// True when the directory that Company_Setup names knows the user.
+    /// </summary>
+    public bool ValidateUserWithActiveDirectory(string UserName)
+    {
+        return FindDomainUser(UserName) != null;
+    }
+
+    /// <summary>
+    /// True when the directory knows the user and takes the password: it binds as the user found.
+    /// </summary>
+    public bool AuthincateAgentWithActiveDirectory(string UserName, string Password)
+    {
+        string path = FindDomainUser(UserName);
+        if (path == null)
+        {
+            return false;
+        }
+        try
+        {
+            // The user's DN is the path after "LDAP://host/"; reading a property makes the bind.
+            using (DirectoryEntry user = new DirectoryEntry(path, path.Substring(path.IndexOf('/', 7) + 1), Password))
+            {
+                return user.Properties["cn"].Value != null;
+            }
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Searches the directory at Domain_Server_IP (host[:port]) under the domain
+    /// Domain_Controller_Name (crm.local: DC=crm,DC=local) for the account name, bound as the
+    /// service account CN=Domain_Server_User_Name directly under the domain. Returns the user's
+    /// LDAP path, or null when the user is unknown or the directory cannot be asked.
+    /// </summary>
+    private string FindDomainUser(string UserName)
+    {
+        DataTable dt = GetData("SELECT Domain_Server_IP,Domain_Controller_Name,Domain_Server_User_Name,Domain_Server_User_Password FROM Company_Setup");
+        string domain = "DC=" + dt.Rows[0]["Domain_Controller_Name"].ToString().Trim().Replace(".", ",DC=");
+        // Escapes the characters a search filter gives a meaning to.
+        string account = (UserName ?? "").Trim().Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
+        try
+        {
+            using (DirectoryEntry root = new DirectoryEntry("LDAP://" + dt.Rows[0]["Domain_Server_IP"].ToString().Trim() + "/" + domain,
+                "CN=" + dt.Rows[0]["Domain_Server_User_Name"] + "," + domain, dt.Rows[0]["Domain_Server_User_Password"].ToString()))
+            using (DirectorySearcher searcher = new DirectorySearcher(root, "(sAMAccountName=" + account + ")"))
+            {
+                SearchResult result = searcher.FindOne();
+                return result == null ? null : result.Path;
+            }
+        }
+        catch
+        {
+            return null;
+        }
+    }
+    #endregion
+
+    #region Registration
+    /// <summary>
+    /// Asks the maker's registration server (appSettings RegistrationServer) about this copy, by
+    /// company name and version. It answers the copy's registration as JSON: Status ("1" when
+    /// registered), and with a registration its AMC_Upto date and Master_Password. An unreachable
+    /// server or any other answer leaves the copy unregistered; this copy holds no registration.
+    /// </summary>
+    private Dictionary<string, string> Registration()
+    {
+        try
+        {
+            SortedDictionary<string, string> reqParam = new SortedDictionary<string, string>();
+            reqParam.Add("company", HttpUtility.UrlEncode(ExecuteScalarString("SELECT Company_Name FROM Company_Setup")));
+            reqParam.Add("version", HttpUtility.UrlEncode(GarleVia.UpdatesDetails.Last_UpdateOn_Date));
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["RegistrationServer"] + "?" + reqParam.ToWebString());
+            request.Method = Method.GET.ToString();
+            request.Timeout = 10000;
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return JsonConvert.DeserializeObject<Dictionary<string, string>>(reader.ReadToEnd()) ?? new Dictionary<string, string>();
+            }
+        }
+        catch
+        {
+            return new Dictionary<string, string>();
+        }
+    }
+
+    private static string Value(Dictionary<string, string> registration, string key)
+    {
+        string value;
+        return registration.TryGetValue(key, out value) ? value : null;
+    }
+
+    /// <summary>
+    /// True when the registration server confirms this copy's registration; status is its answer
+    /// ("0" when there is none).
+    /// </summary>
+    public bool CheckOnlineRegistration(out string status)
+    {
+        status = Value(Registration(), "Status") ?? "0";
+        return status == "1";
+    }
+
+    public bool isDemoCopyOfSoftware(out string status)
+    {
+        return !CheckOnlineRegistration(out status);
+    }
+
+    /// <summary>
+    /// Days left on the AMC of a confirmed registration (negative once past); 0 for a copy with
+    /// no registration or no AMC date, as it has none left.
+    /// </summary>
+    public int AMCExpiringDays()
+    {
+        Dictionary<string, string> registration = Registration();
+        DateTime amcUpto;
+        if (Value(registration, "Status") == "1" && DateTime.TryParse(Value(registration, "AMC_Upto"), out amcUpto))
+        {
+            return (amcUpto.Date - DateTime.Today).Days;
+        }
+        return 0;
+    }
+
+    public bool isAMCExpired()
+    {
+        return AMCExpiringDays() <= 0;
+    }
+
+    /// <summary>
+    /// The master password of a confirmed registration; null (which no typed password equals)
+    /// when there is none.
+    /// </summary>
+    public string MasterPassword()
+    {
+        Dictionary<string, string> registration = Registration();
+        return Value(registration, "Status") == "1" ? Value(registration, "Master_Password") : null;
+    }
+
+    /// <summary>
+    /// AES encryption of the text under a key derived from a fixed in-code phrase and salt; base64.
+    /// It only encrypts: a stored Max_Agent or SW_Modules value goes through it as text, and its
+    /// base64 never reads as a number.
+    /// </summary>
+    public string EncryptString(string value)
+    {
+        using (Rfc2898DeriveBytes derived = new Rfc2898DeriveBytes("FunciotnClass.EncryptString", Encoding.UTF8.GetBytes("CRM.Salt")))
+        using (Aes aes = Aes.Create())
+        {
+            aes.Key = derived.GetBytes(32);
+            aes.IV = derived.GetBytes(16);
+            using (ICryptoTransform encryptor = aes.CreateEncryptor())
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(value ?? "");
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(bytes, 0, bytes.Length));
+            }
+        }
+    }
+    #endregion
+}

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeFile="insertrecord.aspx.cs" Inherits="Radiate_InsertRecord" %>
