@@ -284,11 +284,12 @@ BEGIN
 END
 GO
 
--- The one Company_Setup row: an unregistered copy (no AMC date, no agent limit, no modules).
+-- The one Company_Setup row: an unregistered copy (no AMC date, no agent limit, no modules); the directory
+-- is db/directory.ldif's slapd (domain crm.local, service account crmsvc).
 INSERT INTO Company_Setup (Company_Id, Company_Name, Company_Logo, SW_Modules, Max_Agent, AMC_Date, TMS_IP, Admin_Multi_Login,
   User_Multi_Login, Authenticate_with_active_directory, Domain_Controller_Name, Domain_Server_IP, Domain_Server_User_Name,
   Domain_Server_User_Password, App_Auto_logout, Admin_Reset_Pwd, Admin_Reset_Pwd_Days, Agent_Change_Pwd, Agent_Reset_Pwd,
   Agent_Reset_Pwd_Days, Is_Previous_Pwd_Admin, Is_Previous_Pwd_Agent)
-VALUES (1, 'Northwind Contact Centre', 'images/logo.png', '', '', NULL, '127.0.0.1', 0, 0, 0, 'dc=crm,dc=local',
-  '127.0.0.1:3890', 'cn=admin,dc=crm,dc=local', 'ldapadmin', 0, 1, 15, 0, 0, 15, 1, 1)
+VALUES (1, 'Northwind Contact Centre', 'images/logo.png', '', '', NULL, '127.0.0.1', 0, 0, 0, 'crm.local',
+  '127.0.0.1:3890', 'crmsvc', 'crmsvc123', 0, 1, 15, 0, 0, 15, 1, 1)
 GO

@@ -9,6 +9,7 @@
         .box ul { list-style: none; padding: 0; }
         .box li { margin: 6px 0; }
         .active { border-color: #06c; }
+        select.aspNetDisabled { pointer-events: none; background: #eee; }
         .popup { position: fixed; top: 20%; left: 35%; background: #fff; border: 2px solid #333; padding: 15px; }
     </style>
     <script type="text/javascript">

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
-using System.DirectoryServices;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -407,64 +407,166 @@ public class FunciotnClass
     #endregion
 
     #region Active Directory
+    // LDAP is spoken here over a plain TCP connection (BER, RFC 4511: simple bind and one search),
+    // not through System.DirectoryServices: on Mono that wraps Novell.Directory.Ldap, whose reader
+    // thread throws unhandled (ObjectDisposedException, NullReferenceException) when a connection
+    // closes, which ends the whole site's process.
+
     /// <summary>
     /// True when the directory that Company_Setup names knows the user.
     /// </summary>
     public bool ValidateUserWithActiveDirectory(string UserName)
     {
-        return FindDomainUser(UserName) != null;
+        return DomainUser(UserName, null);
     }
 
     /// <summary>
-    /// True when the directory knows the user and takes the password: it binds as the user found.
+    /// True when the directory knows the user and takes the password (an empty one never).
     /// </summary>
     public bool AuthincateAgentWithActiveDirectory(string UserName, string Password)
     {
-        string path = FindDomainUser(UserName);
-        if (path == null)
-        {
-            return false;
-        }
+        return !string.IsNullOrEmpty(Password) && DomainUser(UserName, Password);
+    }
+
+    /// <summary>
+    /// Binds to the directory at Domain_Server_IP (host[:port]) as the service account
+    /// CN=Domain_Server_User_Name directly under the domain Domain_Controller_Name (crm.local:
+    /// DC=crm,DC=local), and searches the domain for the account name (sAMAccountName). With a
+    /// password, it then binds as the user found. False when the directory cannot be asked.
+    /// </summary>
+    private bool DomainUser(string UserName, string Password)
+    {
+        DataTable dt = GetData("SELECT Domain_Server_IP,Domain_Controller_Name,Domain_Server_User_Name,Domain_Server_User_Password FROM Company_Setup");
+        string domain = "DC=" + dt.Rows[0]["Domain_Controller_Name"].ToString().Trim().Replace(".", ",DC=");
+        string[] server = dt.Rows[0]["Domain_Server_IP"].ToString().Trim().Split(':');
         try
         {
-            // The user's DN is the path after "LDAP://host/"; reading a property makes the bind.
-            using (DirectoryEntry user = new DirectoryEntry(path, path.Substring(path.IndexOf('/', 7) + 1), Password))
+            using (TcpClient client = new TcpClient(server[0], server.Length > 1 ? StringToInt(server[1]) : 389))
+            using (NetworkStream stream = client.GetStream())
             {
-                return user.Properties["cn"].Value != null;
+                client.ReceiveTimeout = 10000;
+                if (!LdapBind(stream, 1, "CN=" + dt.Rows[0]["Domain_Server_User_Name"] + "," + domain, dt.Rows[0]["Domain_Server_User_Password"].ToString()))
+                {
+                    return false;
+                }
+                // SearchRequest: the whole subtree, one entry, names only, (sAMAccountName=user).
+                LdapWrite(stream, 2, Ber(0x63, Ber(0x04, domain), Ber(0x0A, 2), Ber(0x0A, 0), Ber(0x02, 1), Ber(0x02, 10), Ber(0x01, 0xFF),
+                    Ber(0xA3, Ber(0x04, "sAMAccountName"), Ber(0x04, (UserName ?? "").Trim())), Ber(0x30, Ber(0x04, "1.1"))));
+                string userDn = null;
+                int tag, nameTag;
+                do
+                {
+                    byte[] response = LdapRead(stream, out tag);
+                    if (tag == 0x64 && userDn == null)
+                    {
+                        userDn = Encoding.UTF8.GetString(BerRead(new MemoryStream(response), out nameTag));
+                    }
+                } while (tag != 0x65);
+                return userDn != null && (Password == null || LdapBind(stream, 3, userDn, Password));
             }
         }
-        catch
+        catch (Exception)
         {
             return false;
         }
     }
 
     /// <summary>
-    /// Searches the directory at Domain_Server_IP (host[:port]) under the domain
-    /// Domain_Controller_Name (crm.local: DC=crm,DC=local) for the account name, bound as the
-    /// service account CN=Domain_Server_User_Name directly under the domain. Returns the user's
-    /// LDAP path, or null when the user is unknown or the directory cannot be asked.
+    /// Simple bind; true when the directory answers success (resultCode 0).
     /// </summary>
-    private string FindDomainUser(string UserName)
+    private static bool LdapBind(Stream stream, int messageId, string name, string password)
     {
-        DataTable dt = GetData("SELECT Domain_Server_IP,Domain_Controller_Name,Domain_Server_User_Name,Domain_Server_User_Password FROM Company_Setup");
-        string domain = "DC=" + dt.Rows[0]["Domain_Controller_Name"].ToString().Trim().Replace(".", ",DC=");
-        // Escapes the characters a search filter gives a meaning to.
-        string account = (UserName ?? "").Trim().Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
-        try
+        LdapWrite(stream, messageId, Ber(0x60, Ber(0x02, 3), Ber(0x04, name), Ber(0x80, password)));
+        int tag, codeTag;
+        byte[] response = LdapRead(stream, out tag);
+        return tag == 0x61 && BerRead(new MemoryStream(response), out codeTag)[0] == 0;
+    }
+
+    private static void LdapWrite(Stream stream, int messageId, byte[] operation)
+    {
+        byte[] message = Ber(0x30, Ber(0x02, messageId), operation);
+        stream.Write(message, 0, message.Length);
+    }
+
+    /// <summary>
+    /// Reads one LDAP message and returns its operation's content; tag is the operation's tag.
+    /// </summary>
+    private static byte[] LdapRead(Stream stream, out int tag)
+    {
+        MemoryStream message = new MemoryStream(BerRead(stream, out tag));
+        BerRead(message, out tag);
+        return BerRead(message, out tag);
+    }
+
+    /// <summary>
+    /// BER element (X.690): tag, length, content.
+    /// </summary>
+    private static byte[] Ber(int tag, params byte[][] contents)
+    {
+        MemoryStream content = new MemoryStream();
+        foreach (byte[] part in contents)
         {
-            using (DirectoryEntry root = new DirectoryEntry("LDAP://" + dt.Rows[0]["Domain_Server_IP"].ToString().Trim() + "/" + domain,
-                "CN=" + dt.Rows[0]["Domain_Server_User_Name"] + "," + domain, dt.Rows[0]["Domain_Server_User_Password"].ToString()))
-            using (DirectorySearcher searcher = new DirectorySearcher(root, "(sAMAccountName=" + account + ")"))
+            content.Write(part, 0, part.Length);
+        }
+        MemoryStream element = new MemoryStream();
+        element.WriteByte((byte)tag);
+        if (content.Length > 127)
+        {
+            element.WriteByte(0x82);
+            element.WriteByte((byte)(content.Length >> 8));
+        }
+        element.WriteByte((byte)content.Length);
+        content.WriteTo(element);
+        return element.ToArray();
+    }
+
+    private static byte[] Ber(int tag, string value)
+    {
+        return Ber(tag, Encoding.UTF8.GetBytes(value ?? ""));
+    }
+
+    /// <summary>
+    /// A one-byte INTEGER, ENUMERATED or BOOLEAN.
+    /// </summary>
+    private static byte[] Ber(int tag, int value)
+    {
+        return Ber(tag, new byte[] { (byte)value });
+    }
+
+    private static byte[] BerRead(Stream stream, out int tag)
+    {
+        tag = BerByte(stream);
+        int length = BerByte(stream);
+        if (length > 127)
+        {
+            int count = length & 0x7F;
+            length = 0;
+            for (int i = 0; i < count; i++)
             {
-                SearchResult result = searcher.FindOne();
-                return result == null ? null : result.Path;
+                length = (length << 8) | BerByte(stream);
             }
         }
-        catch
+        byte[] content = new byte[length];
+        for (int read = 0; read < length; )
         {
-            return null;
+            int count = stream.Read(content, read, length - read);
+            if (count <= 0)
+            {
+                throw new EndOfStreamException();
+            }
+            read += count;
         }
+        return content;
+    }
+
+    private static int BerByte(Stream stream)
+    {
+        int value = stream.ReadByte();
+        if (value < 0)
+        {
+            throw new EndOfStreamException();
+        }
+        return value;
     }
     #endregion
 

@@ -39,15 +39,3 @@ public class easygoivr
     }
 }
 
-// The first commit held this in GenralHandler.ashx.cs, which the site no longer carries.
-//Enum Of Http Method
-public enum Method
-{
-    /// <summary>
-    /// Names the HTTP verbs a request can use.
-    /// </summary>
-    POST,
-    GET,
-    PUT,
-    DELETE
-}
