@@ -1,6 +1,9 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>A browser on the started site: cookies, GET, and postbacks with the page's hidden fields.</summary>
 public class Browser
@@ -29,10 +32,11 @@ public class Browser
         foreach (Match m in Regex.Matches(Html, "<input[^>]*>"))
         {
             string type = Attr(m.Value, "type") ?? "text", name = Attr(m.Value, "name");
-            if (name == null || type == "image" || type == "submit" || type == "button" || (type == "checkbox" && !m.Value.Contains("checked"))) continue;
+            if (name == null || m.Value.Contains("disabled") || type == "image" || type == "submit" || type == "button" || (type == "checkbox" && !m.Value.Contains("checked"))) continue;
             form.Add(new(name, WebUtility.HtmlDecode(Attr(m.Value, "value") ?? (type == "checkbox" ? "on" : ""))));
         }
         foreach (Match m in Regex.Matches(Html, "<select[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
+            if (!m.Value.Substring(0, m.Value.IndexOf('>')).Contains("disabled"))
             foreach (Match o in Regex.Matches(m.Groups[2].Value, "<option[^>]*selected[^>]*value=\"([^\"]*)\"|<option[^>]*value=\"([^\"]*)\"[^>]*selected"))
                 form.Add(new(m.Groups[1].Value, WebUtility.HtmlDecode(o.Groups[1].Value + o.Groups[2].Value)));
         foreach (var (name, value) in fields)
@@ -81,19 +85,31 @@ public static class Db
 {
     public static string Connection(string catalog = "crm") => "Data Source=127.0.0.1,1433;Initial Catalog=" + catalog + ";User ID=crm;Password=crm;Encrypt=false";
 
-    public static object Scalar(string sql, string catalog = "crm")
+    static SqlCommand Command(string sql, string catalog, object[] values)
     {
-        using var con = new SqlConnection(Connection(catalog));
+        var con = new SqlConnection(Connection(catalog));
         con.Open();
-        using var cmd = new SqlCommand(sql, con);
-        return cmd.ExecuteScalar();
+        var cmd = new SqlCommand(sql, con);
+        for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+        return cmd;
     }
 
-    public static int Execute(string sql, string catalog = "crm")
+    /// <summary>The first value of a query; @p0, @p1… are the values given.</summary>
+    public static object Scalar(string sql, params object[] values)
     {
-        using var con = new SqlConnection(Connection(catalog));
-        con.Open();
-        using var cmd = new SqlCommand(sql, con);
-        return cmd.ExecuteNonQuery();
+        using var cmd = Command(sql, "crm", values);
+        using (cmd.Connection) return cmd.ExecuteScalar();
+    }
+
+    public static object ScalarIn(string catalog, string sql, params object[] values)
+    {
+        using var cmd = Command(sql, catalog, values);
+        using (cmd.Connection) return cmd.ExecuteScalar();
+    }
+
+    public static int Execute(string sql, params object[] values)
+    {
+        using var cmd = Command(sql, "crm", values);
+        using (cmd.Connection) return cmd.ExecuteNonQuery();
     }
 }
