@@ -107,6 +107,18 @@ public static class Db
         using (cmd.Connection) return cmd.ExecuteScalar();
     }
 
+    public static System.Data.DataTable Table(string sql, params object[] values)
+    {
+        using var cmd = Command(sql, "crm", values);
+        using (cmd.Connection)
+        using (var reader = cmd.ExecuteReader())
+        {
+            var table = new System.Data.DataTable();
+            table.Load(reader);
+            return table;
+        }
+    }
+
     public static int Execute(string sql, params object[] values)
     {
         using var cmd = Command(sql, "crm", values);
