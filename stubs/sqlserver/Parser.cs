@@ -1,6 +1,6 @@
-// Stands in for Microsoft SQL Server: reads T-SQL into tokens and statements (the subset the project
-// uses: statement sequences with or without semicolons, DECLARE, SET, SELECT @v =, IF/ELSE, WHILE,
-// BEGIN/END, EXEC with positional and named arguments, EXEC(@sql), CREATE/ALTER PROCEDURE).
+// Stands in for Microsoft SQL Server: reads T-SQL into tokens and statements, the subset the project
+// uses: statements with or without semicolons, DECLARE, SET, SELECT @v =, IF/ELSE, BEGIN/END, EXEC with
+// positional and named arguments (or a procedure named first in a batch), EXEC(@sql), CREATE PROCEDURE.
 using System.Text;
 
 enum K { Id, QId, Str, Num, Var, Op }
@@ -16,12 +16,12 @@ class Tok
 
 class Stmt
 {
-    public string K;      // BLOCK IF WHILE DECLARE SET OPT SQL SELVAR EXEC EXECSTR PROC RETURN BREAK CONTINUE NOP RAISERROR
-    public List<Tok> T;   // the statement's tokens, or IF/WHILE's condition, or SET's expression
-    public Stmt A, B;     // IF's then/else, WHILE's body
+    public string K;      // BLOCK IF DECLARE SET OPT SQL SELVAR EXEC EXECSTR PROC RETURN NOP
+    public List<Tok> T;   // the statement's tokens, IF's condition, SET's expression, EXEC(...)'s expression
+    public Stmt A, B;     // IF's then and else
     public List<Stmt> L;  // BLOCK
-    public string N;      // variable or procedure name
-    public List<(string Name, string Type, List<Tok> Expr)> V;  // DECLARE's variables, EXEC's arguments (Type "OUTPUT")
+    public string N;      // SET's variable, EXEC's or PROC's procedure
+    public List<(string Name, string Type, List<Tok> Expr)> V;  // DECLARE's variables, EXEC's arguments
 }
 
 class Err : Exception
@@ -34,8 +34,8 @@ class Err : Exception
 class Parser
 {
     static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase)
-    { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE", "WHILE", "RETURN",
-      "PRINT", "CREATE", "ALTER", "DROP", "TRUNCATE", "BREAK", "CONTINUE", "RAISERROR", "COMMIT", "ROLLBACK" };
+    { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE",
+      "RETURN", "PRINT", "CREATE", "ALTER", "DROP", "TRUNCATE" };
 
     readonly List<Tok> t;
     readonly string src;
@@ -47,12 +47,8 @@ class Parser
     {
         var ps = new Parser(s);
         var r = new List<Stmt>();
-        while (true)
-        {
-            ps.Skip(";");
-            if (ps.p >= ps.t.Count) return r;
-            r.Add(ps.Statement());
-        }
+        for (ps.Skip(";"); ps.p < ps.t.Count; ps.Skip(";")) r.Add(ps.Statement());
+        return r;
     }
 
     public static List<Tok> Lex(string s)
@@ -65,17 +61,7 @@ class Parser
             int st = i;
             if (char.IsWhiteSpace(c)) { i++; continue; }
             if (c == '-' && i + 1 < n && s[i + 1] == '-') { while (i < n && s[i] != '\n') i++; continue; }
-            if (c == '/' && i + 1 < n && s[i + 1] == '*')
-            {
-                int depth = 0;
-                do
-                {
-                    if (s[i] == '/' && i + 1 < n && s[i + 1] == '*') { depth++; i += 2; }
-                    else if (s[i] == '*' && i + 1 < n && s[i + 1] == '/') { depth--; i += 2; }
-                    else i++;
-                } while (depth > 0 && i < n);
-                continue;
-            }
+            if (c == '/' && i + 1 < n && s[i + 1] == '*') { i = s.IndexOf("*/", i + 2); i = i < 0 ? n : i + 2; continue; }
             K k;
             string v;
             if ((c == 'N' || c == 'n') && i + 1 < n && s[i + 1] == '\'') { i++; c = '\''; }
@@ -83,32 +69,27 @@ class Parser
             {
                 char close = c == '[' ? ']' : c;
                 var sb = new StringBuilder();
-                i++;
-                while (true)
+                for (i++; ; sb.Append(s[i++]))
                 {
                     if (i >= n) throw new Err(105, "Unclosed quotation mark after the character string '" + sb + "'.");
-                    if (s[i] == close)
-                    {
-                        if (i + 1 < n && s[i + 1] == close) { sb.Append(close); i += 2; continue; }
-                        i++;
-                        break;
-                    }
-                    sb.Append(s[i++]);
+                    if (s[i] != close) continue;
+                    if (i + 1 < n && s[i + 1] == close) { i++; continue; }
+                    i++;
+                    break;
                 }
                 k = c == '\'' ? K.Str : K.QId;
                 v = sb.ToString();
             }
             else if (char.IsLetter(c) || c == '_' || c == '#' || c == '@')
             {
-                i++;
-                while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '#' || s[i] == '$' || s[i] == '@')) i++;
+                for (i++; i < n && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '#' or '$' or '@'); i++) { }
                 v = s[st..i];
                 k = c == '@' ? K.Var : K.Id;
             }
             else if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(s[i + 1])))
             {
                 while (i < n && (char.IsDigit(s[i]) || s[i] == '.')) i++;
-                if (i + 1 < n && (s[i] == 'e' || s[i] == 'E') && (char.IsDigit(s[i + 1]) || (s[i + 1] is '-' or '+' && i + 2 < n && char.IsDigit(s[i + 2]))))
+                if (i + 1 < n && s[i] is 'e' or 'E' && (char.IsDigit(s[i + 1]) || s[i + 1] is '-' or '+'))
                     for (i += 2; i < n && char.IsDigit(s[i]); i++) { }
                 v = s[st..i];
                 k = K.Num;
@@ -116,7 +97,7 @@ class Parser
             else
             {
                 string two = i + 1 < n ? s.Substring(i, 2) : "";
-                v = two is "<=" or ">=" or "<>" or "!=" or "!<" or "!>" or "+=" or "-=" ? two : c.ToString();
+                v = two is "<=" or ">=" or "<>" or "!=" ? two : c.ToString();
                 i += v.Length;
                 k = K.Op;
             }
@@ -139,89 +120,53 @@ class Parser
         {
             case "BEGIN":
                 p++;
-                if (At("TRAN") || At("TRANSACTION")) { p++; if (p < t.Count && t[p].K == K.Id && !Starts.Contains(t[p].S)) p++; return new Stmt { K = "NOP" }; }
                 var block = new List<Stmt>();
-                while (true)
-                {
-                    Skip(";");
-                    if (p >= t.Count) throw Syntax();
-                    if (At("END")) { p++; return new Stmt { K = "BLOCK", L = block }; }
-                    block.Add(Statement());
-                }
-            case "IF":
-            case "WHILE":
+                for (Skip(";"); !At("END"); Skip(";")) block.Add(Statement());
                 p++;
-                var cond = Until("IF");
-                var s = new Stmt { K = u, T = cond, A = Statement() };
-                if (u == "IF")
-                {
-                    int save = p;
-                    Skip(";");
-                    if (At("ELSE")) { p++; s.B = Statement(); } else p = save;
-                }
+                return new Stmt { K = "BLOCK", L = block };
+            case "IF":
+                p++;
+                var s = new Stmt { K = u, T = Until("IF"), A = Statement() };
+                int save = p;
+                Skip(";");
+                if (At("ELSE")) { p++; s.B = Statement(); } else p = save;
                 return s;
             case "DECLARE":
                 p++;
                 var vars = new List<(string, string, List<Tok>)>();
-                while (true)
+                do
                 {
                     if (p >= t.Count || t[p].K != K.Var) throw Syntax();
                     string name = t[p++].S;
                     if (At("AS")) p++;
-                    string type = Type();
-                    List<Tok> init = null;
-                    if (At("=")) { p++; init = Until("SET", true); }
-                    vars.Add((name, type, init));
-                    if (!At(",")) break;
-                    p++;
-                }
+                    string type = Tr.Type(t, ref p);
+                    vars.Add((name, type, At("=") && ++p > 0 ? Until("SET", true) : null));
+                } while (At(",") && ++p > 0);
                 return new Stmt { K = "DECLARE", V = vars };
             case "SET":
-                p++;
-                if (p + 1 < t.Count && t[p].K == K.Var && t[p + 1].K == K.Op && (t[p + 1].S is "=" or "+=" or "-="))
+                if (p + 2 < t.Count && t[p + 1].K == K.Var && t[p + 2].Is("="))
                 {
-                    var st = new Stmt { K = "SET", N = t[p].S, B = new Stmt { K = t[p + 1].S } };
-                    p += 2;
-                    st.T = Until("SET");
-                    return st;
+                    p += 3;
+                    return new Stmt { K = "SET", N = t[p - 2].S, T = Until("SET") };
                 }
-                p--;
-                var opt = Until("SET");
-                return new Stmt { K = "OPT", T = opt };
+                return new Stmt { K = "OPT", T = Until("SET") };
             case "SELECT":
-                if (p + 2 < t.Count && t[p + 1].K == K.Var && t[p + 2].Is("=")) return new Stmt { K = "SELVAR", T = Until("SELECT") };
-                return new Stmt { K = "SQL", T = Until("SELECT") };
+                return new Stmt { K = p + 2 < t.Count && t[p + 1].K == K.Var && t[p + 2].Is("=") ? "SELVAR" : "SQL", T = Until(u) };
             case "EXEC":
             case "EXECUTE":
                 p++;
-                if (At("("))
-                {
-                    int close = Close(t, p);
-                    var e = t.GetRange(p + 1, close - p - 1);
-                    p = close + 1;
-                    return new Stmt { K = "EXECSTR", T = e };
-                }
-                return Exec();
+                if (!At("(")) return Exec();
+                int close = Close(t, p);
+                var e = t.GetRange(p + 1, close - p - 1);
+                p = close + 1;
+                return new Stmt { K = "EXECSTR", T = e };
             case "RETURN":
                 p++;
-                if (p < t.Count && (t[p].K is K.Num or K.Var || t[p].Is("(") || t[p].Is("-"))) Until("RETURN");
                 return new Stmt { K = "RETURN" };
-            case "BREAK":
-            case "CONTINUE":
-                p++;
-                return new Stmt { K = u };
             case "PRINT":
                 p++;
-                Until("PRINT");
+                Until(u);
                 return new Stmt { K = "NOP" };
-            case "COMMIT":
-            case "ROLLBACK":
-                p++;
-                if (At("TRAN") || At("TRANSACTION")) p++;
-                return new Stmt { K = "NOP" };
-            case "RAISERROR":
-                p++;
-                return new Stmt { K = "RAISERROR", T = Until("RAISERROR") };
             case "CREATE":
             case "ALTER":
                 int q = p + 1;
@@ -233,7 +178,6 @@ class Parser
             case "DELETE":
             case "DROP":
             case "TRUNCATE":
-            case "WITH":
                 return new Stmt { K = "SQL", T = Until(u) };
         }
         // A procedure named without EXEC at the start of a batch.
@@ -241,8 +185,7 @@ class Parser
         throw Syntax();
     }
 
-    // The tokens of one statement (or condition) from p: up to a semicolon or, at depth 0, the keyword
-    // that starts the next statement.
+    // The tokens from p up to a semicolon or, at depth 0, the keyword that starts the next statement.
     List<Tok> Until(string kind, bool comma = false)
     {
         int st = p, depth = 0, cases = 0;
@@ -255,16 +198,15 @@ class Parser
             if (depth > 0) continue;
             if (x.Is(";") || (comma && x.Is(","))) break;
             string u = x.U;
-            if (u == null) continue;
             if (u == "CASE") { cases++; continue; }
             if (u == "END" && cases > 0) { cases--; continue; }
             if (u == "VALUES") seenSource = true;
-            if (cases > 0 || p == st || !Starts.Contains(u)) continue;
+            if (u == null || cases > 0 || p == st || !Starts.Contains(u)) continue;
             string prev = t[p - 1].U;
             if (prev == "ON" && u is "DELETE" or "UPDATE") continue;
-            if (u == "SELECT" && (prev is "UNION" or "ALL" or "EXCEPT" or "INTERSECT" || (kind == "INSERT" && !seenSource))) { seenSource = true; continue; }
+            if (u == "SELECT" && (prev is "UNION" or "ALL" or "EXCEPT" || (kind == "INSERT" && !seenSource))) { seenSource = true; continue; }
             if (u == "SET" && kind == "UPDATE" && !seenSet) { seenSet = true; continue; }
-            if ((u == "ALTER" || u == "DROP") && p + 1 < t.Count && (t[p + 1].Is("COLUMN") || t[p + 1].Is("CONSTRAINT"))) continue;
+            if (u is "ALTER" or "DROP" && p + 1 < t.Count && (t[p + 1].Is("COLUMN") || t[p + 1].Is("CONSTRAINT"))) continue;
             break;
         }
         return t.GetRange(st, p - st);
@@ -272,35 +214,31 @@ class Parser
 
     public static int Close(List<Tok> t, int open)
     {
-        int depth = 0;
-        for (int i = open; i < t.Count; i++)
-        {
+        for (int i = open, depth = 0; i < t.Count; i++)
             if (t[i].Is("(")) depth++;
             else if (t[i].Is(")") && --depth == 0) return i;
-        }
         throw new Err(102, "Incorrect syntax near '('.");
     }
 
-    string Type() => Tr.Type(t, ref p);
-
-    // name [arg | @p = arg [OUTPUT]] [, ...]
-    Stmt Exec()
+    string Name()
     {
         string name = t[p++].S;
         while (At(".") && p + 1 < t.Count) { name = t[p + 1].S; p += 2; }
+        return name;
+    }
+
+    // name [arg | @p = arg] [, ...]
+    Stmt Exec()
+    {
+        string name = Name();
         var args = new List<(string, string, List<Tok>)>();
         if (p < t.Count && !At(";") && !(t[p].K == K.Id && Starts.Contains(t[p].S)))
-            while (true)
+            do
             {
                 string pname = null;
                 if (p + 1 < t.Count && t[p].K == K.Var && t[p + 1].Is("=")) { pname = t[p].S; p += 2; }
-                var e = Until("EXEC", true);
-                string output = null;
-                if (e.Count > 1 && (e[^1].Is("OUTPUT") || e[^1].Is("OUT"))) { output = "OUTPUT"; e.RemoveAt(e.Count - 1); }
-                args.Add((pname, output, e));
-                if (!At(",")) break;
-                p++;
-            }
+                args.Add((pname, null, Until("EXEC", true)));
+            } while (At(",") && ++p > 0);
         return new Stmt { K = "EXEC", N = name, V = args };
     }
 
@@ -308,40 +246,30 @@ class Parser
     Stmt Proc(int q)
     {
         p = q;
-        string name = t[p++].S;
-        while (At(".") && p + 1 < t.Count) { name = t[p + 1].S; p += 2; }
+        string name = Name();
         int ps = p, depth = 0;
-        for (; p < t.Count; p++)
-        {
-            if (t[p].Is("(")) depth++;
-            else if (t[p].Is(")")) depth--;
-            else if (depth == 0 && t[p].Is("AS")) break;
-        }
+        for (; p < t.Count && !(depth == 0 && t[p].Is("AS")); p++)
+            depth += t[p].Is("(") ? 1 : t[p].Is(")") ? -1 : 0;
         if (p >= t.Count) throw Syntax();
-        string pars = p > ps ? src[t[ps].P..t[p].P] : "";
-        string body = src[t[p].E..];
+        var r = new Stmt { K = "PROC", N = name, V = new() { (p > ps ? src[t[ps].P..t[p].P] : "", src[t[p].E..], null) } };
         p = t.Count;
-        return new Stmt { K = "PROC", N = name, V = new() { (pars, body, null) }, B = new Stmt { K = t[0].U } };
+        return r;
     }
 
     // A procedure's or sp_executesql's parameter list: @p type [= default] [OUTPUT], ...
-    public static List<(string Name, string Type, List<Tok> Default, bool Output)> Params(string s)
+    public static List<(string Name, string Type, List<Tok> Default)> Params(string s)
     {
         var ps = new Parser(s);
-        var r = new List<(string, string, List<Tok>, bool)>();
-        if (ps.At("(") && ps.t.Count > 0 && ps.t[^1].Is(")")) { ps.t.RemoveAt(ps.t.Count - 1); ps.p++; }
+        var r = new List<(string, string, List<Tok>)>();
+        if (ps.At("(")) ps.p++;
         while (ps.p < ps.t.Count && ps.t[ps.p].K == K.Var)
         {
             string name = ps.t[ps.p++].S;
             if (ps.At("AS")) ps.p++;
-            string type = ps.Type();
-            if (ps.At("VARYING")) ps.p++;
-            List<Tok> def = null;
-            bool output = false;
-            if (ps.At("=")) { ps.p++; def = ps.Until("SET", true); if (def.Count > 1 && (def[^1].Is("OUTPUT") || def[^1].Is("OUT"))) { def.RemoveAt(def.Count - 1); output = true; } }
-            while (ps.At("OUTPUT") || ps.At("OUT") || ps.At("READONLY")) { output |= !ps.At("READONLY"); ps.p++; }
-            r.Add((name, type, def, output));
-            if (!ps.At(",")) break;
+            string type = Tr.Type(ps.t, ref ps.p);
+            var def = ps.At("=") && ++ps.p > 0 ? ps.Until("SET", true) : null;
+            r.Add((name, type, def));
+            while (ps.p < ps.t.Count && !ps.At(",")) ps.p++;
             ps.p++;
         }
         return r;

@@ -4,8 +4,8 @@
 // the stored procedures (sys.procs), the names as created (sys.names), and these catalog views only:
 //   sys.databases (name, database_id, state_desc), sys.database_files (file_id, name, type_desc, size in
 //   8 KB pages, state_desc), sys.tables (name, object_id), sys.partitions (object_id, index_id, rows),
-//   sys.indexes (name, object_id, index_id, type_desc, is_primary_key, is_unique), OBJECT_NAME(id),
-//   OBJECT_ID(name), INFORMATION_SCHEMA.COLUMNS and INFORMATION_SCHEMA.TABLES.
+//   sys.indexes (name, object_id, index_id, type_desc, is_primary_key, is_unique), OBJECT_NAME(id) and
+//   INFORMATION_SCHEMA.COLUMNS.
 using Npgsql;
 
 static class Store
@@ -58,13 +58,9 @@ static class Store
         CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
         CREATE FUNCTION sys.eq(a text, b int) RETURNS boolean LANGUAGE sql IMMUTABLE AS
           $$ SELECT CASE WHEN a ~ '^\s*[-+]?[0-9]+\s*$' THEN a::numeric = b END $$;
-        CREATE FUNCTION sys.eq(a int, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT sys.eq(b, a) $$;
         CREATE FUNCTION sys.ne(a text, b int) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT NOT sys.eq(a, b) $$;
-        CREATE FUNCTION sys.ne(a int, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT NOT sys.eq(b, a) $$;
-        CREATE OPERATOR = (LEFTARG = text, RIGHTARG = int, FUNCTION = sys.eq, COMMUTATOR = =, NEGATOR = <>);
-        CREATE OPERATOR <> (LEFTARG = text, RIGHTARG = int, FUNCTION = sys.ne, COMMUTATOR = <>, NEGATOR = =);
-        CREATE OPERATOR = (LEFTARG = int, RIGHTARG = text, FUNCTION = sys.eq, COMMUTATOR = =, NEGATOR = <>);
-        CREATE OPERATOR <> (LEFTARG = int, RIGHTARG = text, FUNCTION = sys.ne, COMMUTATOR = <>, NEGATOR = =);
+        CREATE OPERATOR = (LEFTARG = text, RIGHTARG = int, FUNCTION = sys.eq, NEGATOR = <>);
+        CREATE OPERATOR <> (LEFTARG = text, RIGHTARG = int, FUNCTION = sys.ne, NEGATOR = =);
         -- DATEDIFF counts the boundaries crossed, as SQL Server does.
         CREATE FUNCTION sys.datediff(u text, a timestamp, b timestamp) RETURNS int LANGUAGE sql IMMUTABLE AS $$
           SELECT (CASE u
@@ -74,12 +70,11 @@ static class Store
             WHEN 'dd' THEN b::date - a::date
             WHEN 'wk' THEN ((b::date - extract(dow FROM b)::int) - (a::date - extract(dow FROM a)::int)) / 7
             WHEN 'mm' THEN (extract(year FROM b) - extract(year FROM a)) * 12 + extract(month FROM b) - extract(month FROM a)
-            WHEN 'yy' THEN extract(year FROM b) - extract(year FROM a)
-            WHEN 'ms' THEN extract(epoch FROM b - a) * 1000 END)::int $$;
+            WHEN 'yy' THEN extract(year FROM b) - extract(year FROM a) END)::int $$;
         CREATE FUNCTION sys.dateadd(u text, n float8, d timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$
           SELECT CASE u WHEN 'mm' THEN d + make_interval(months => trunc(n)::int) WHEN 'yy' THEN d + make_interval(years => trunc(n)::int)
             ELSE d + trunc(n) * CASE u WHEN 'ss' THEN interval '1 second' WHEN 'mi' THEN interval '1 minute' WHEN 'hh' THEN interval '1 hour'
-              WHEN 'dd' THEN interval '1 day' WHEN 'wk' THEN interval '7 days' WHEN 'ms' THEN interval '1 millisecond' END END $$;
+              WHEN 'dd' THEN interval '1 day' WHEN 'wk' THEN interval '7 days' END END $$;
         CREATE FUNCTION sys.dateadd(u text, n float8, d int) RETURNS timestamp LANGUAGE sql IMMUTABLE AS
           $$ SELECT sys.dateadd(u, n, timestamp '1900-01-01' + d * interval '1 day') $$;
         -- SUM and AVG give SQL Server's types: sys.sumfix(sum(x), min(x)), sys.avgfix(avg(x), min(x)).
@@ -96,8 +91,6 @@ static class Store
         CREATE FUNCTION sys.name(t text, c text DEFAULT '') RETURNS text LANGUAGE sql STABLE AS
           $$ SELECT coalesce((SELECT name FROM sys.names n WHERE n.tbl = t AND n.col = c), CASE WHEN c = '' THEN t ELSE c END) $$;
         CREATE FUNCTION sys.object_name(id int) RETURNS text LANGUAGE sql STABLE AS $$ SELECT sys.name(relname) FROM pg_class WHERE oid = id $$;
-        CREATE FUNCTION sys.object_id(n text) RETURNS int LANGUAGE sql STABLE AS
-          $$ SELECT to_regclass(lower(regexp_replace(n, '^(\[?dbo\]?\.)', '', 'i')))::oid::int $$;
         CREATE VIEW sys.databases AS SELECT datname::citext AS name, oid::int AS database_id, 'ONLINE'::text AS state_desc
           FROM pg_database WHERE NOT datistemplate;
         CREATE VIEW sys.database_files AS
@@ -113,14 +106,10 @@ static class Store
           SELECT i.relname::citext AS name, x.indrelid::int AS object_id,
             (CASE WHEN x.indisprimary THEN 1 ELSE 1 + row_number() OVER (PARTITION BY x.indrelid, x.indisprimary ORDER BY i.oid) END)::int AS index_id,
             CASE WHEN x.indisprimary THEN 'CLUSTERED' ELSE 'NONCLUSTERED' END::text AS type_desc, x.indisprimary AS is_primary_key, x.indisunique AS is_unique
-          FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid JOIN pg_class t ON t.oid = x.indrelid WHERE t.relnamespace = 'public'::regnamespace
-          UNION ALL SELECT NULL, object_id, 0, 'HEAP', false, false FROM sys.tables t
-            WHERE NOT EXISTS (SELECT 1 FROM pg_index WHERE indrelid = t.object_id AND indisprimary);
+          FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid JOIN pg_class t ON t.oid = x.indrelid WHERE t.relnamespace = 'public'::regnamespace;
         CREATE VIEW sys.info_columns AS SELECT current_database()::citext AS table_catalog, 'dbo'::citext AS table_schema,
             sys.name(table_name)::citext AS table_name, sys.name(table_name, column_name)::citext AS column_name, ordinal_position::int,
             column_default::text, is_nullable::citext, data_type::citext, character_maximum_length::int
           FROM information_schema.columns WHERE table_schema = 'public';
-        CREATE VIEW sys.info_tables AS SELECT current_database()::citext AS table_catalog, 'dbo'::citext AS table_schema,
-            name AS table_name, 'BASE TABLE'::citext AS table_type FROM sys.tables;
         """;
 }
