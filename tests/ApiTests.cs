@@ -16,7 +16,7 @@ public class ApiTests
     {
         var b = new Browser();
         await b.Get("Login.aspx");
-        await b.Click("imgBtnLoginAdmin", ("AdminUserName", "qamanager"), ("AdminPassword", "qa123"));
+        await b.Click("imgBtnLoginAdmin", ("AdminUserName", "admin"), ("AdminPassword", "admin123"));
         var lists = await PageMethod(b, "BindDropdown", new { });
         Assert.Equal("101", (string)lists["message"]);
         Assert.Contains("auditor1", lists["data"]["Table"].Select(r => (string)r["Auditor_Name"]));

@@ -43,8 +43,8 @@ public class HubTests
         Assert.StartsWith("<b>State :</b>Idle   <b>Time :</b>", (string)time[2]);
 
         Db.Execute("UPDATE Admin_Extention_Master SET Admin_notification = @p0, notification_Sender = 'admin' WHERE Extention_No = '1005'", "Team meeting at 5");
-        agent.WaitFor((m, a) => m == "receiveTime" && (string)a[3] == "Team meeting at 5" && (string)a[4] == "admin");
-        agent.WaitFor((m, a) => m == "receiveTime" && (string)a[3] == "");
+        agent.WaitFor((m, a) => m == "receiveTime" && a.Count == 5 && (string)a[3] == "Team meeting at 5" && (string)a[4] == "admin");
+        agent.WaitFor((m, a) => m == "receiveTime" && a.Count == 5 && (string)a[3] == "");
         Assert.Equal(DBNull.Value, Db.Scalar("SELECT Admin_notification FROM Admin_Extention_Master WHERE Extention_No = '1005'"));
 
         var callback = agent.WaitFor((m, a) => m == "RecieveNotification" && (string)a[0] == "CallBack");

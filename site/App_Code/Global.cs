@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Data.SqlClient;
 using System.Web;
 
 /// <summary>
@@ -9,5 +11,11 @@ public class Global : HttpApplication
     protected void Application_Start(object sender, EventArgs e)
     {
         ReadFromSql.CallTask();
+        SqlDependency.Start(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
+    }
+
+    protected void Application_End(object sender, EventArgs e)
+    {
+        SqlDependency.Stop(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
     }
 }

@@ -18,12 +18,14 @@ class Session
     public NpgsqlConnection C;
     public Out O;
     public bool NoCount;
+    public Sub Notify;     // the request's query notification header
     static readonly ConcurrentDictionary<string, List<Stmt>> Bodies = new();
 
     public Session(string db) { C = Store.Open(db); }
 
     public void Batch(string sql, Scope sc)
     {
+        if (Broker.Batch(this, sql, sc)) return;
         foreach (var s in Parser.Parse(sql))
             if (!Run(s, sc)) break;
     }
@@ -162,6 +164,8 @@ class Session
         else if (u == "DELETE" && !t[1].Is("FROM")) sql = "DELETE FROM " + Translate(t, sc, 1);
         else sql = Translate(t, sc, 0, -1, cmd == 0);
         var r = Query(sql);
+        if (Notify != null && cmd == 0xC1) Broker.Subscribe(this, sql);
+        if (u is "INSERT" or "UPDATE" or "DELETE" && r.Affected > 0) Broker.Changed(this, sql, u);
         if (identity != null && r.Rows.Count > 0) sc.Ident = Convert.ToDecimal(r.Rows[^1][0]);
         if (r.Names.Length > 0 && cmd == 0xC1) O?.Rows(Spell(names, r.Names), r.Types, r.Rows);
         O?.Done(sc.InProc ? (byte)0xFF : (byte)0xFD, 1 | (NoCount || cmd == 0 ? 0 : 0x10), cmd, identity != null || cmd == 0xC1 ? r.Rows.Count : r.Affected);
