@@ -639,10 +639,12 @@ public partial class Login : MyDataPage
             {
                 if (Convert.ToBoolean(FunctionClassObj.ExecuteScalarString("SELECT isNull(Admin_Reset_Pwd,'false') FROM Company_Setup")) && string.IsNullOrEmpty(dt.Rows[0]["Pwd_Change_On"].ToString()))
                 {
+                    Session["UserId"] = dt.Rows[0]["User_Id"].ToString();
                     Response.Redirect("Login.aspx?Module=admin&Action=changepassword", true);
                 }
                 else if (Convert.ToBoolean(FunctionClassObj.ExecuteScalarString("SELECT isNull(Admin_Reset_Pwd,'false') FROM Company_Setup")) && FunctionClassObj.StringToInt(dt.Rows[0]["Pwd_Change_Days"].ToString()) >= FunctionClassObj.ExecuteScalar("SELECT ISNULL(Admin_Reset_Pwd_Days,0) FROM Company_Setup"))
                 {
+                    Session["UserId"] = dt.Rows[0]["User_Id"].ToString();
                     Response.Redirect("Login.aspx?Module=admin&Action=changepassword", true);
                 }
 

@@ -63,20 +63,20 @@ public class ApiTests
         var b = new Browser();
         string id = "T-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         var body = Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Lead(id, "919812345678", "1"), Lead("LA-1001", "9876500201", "0") });
-        var answer = JArray.Parse(await b.Send(HttpMethod.Post, "insertrecord.aspx", body, "text/plain"));
+        var answer = JArray.Parse(await b.Send(HttpMethod.Post, "insertrecord.aspx", body, "application/json"));
         Assert.Equal(new[] { "Success|update|" + id, "Success|insert|LA-1001" }, answer.Select(r => r["response"] + "|" + r["responseType"] + "|" + r["LEAP_AUTH_ID"]));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Process_1_Master WHERE LEAP_AUTH_ID = @p0 AND Phone_No = '9812345678' AND USER_NAME = 'Asha'", id));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Campaign_1_Mapping JOIN Process_1_Master ON master_id = Customer_Id WHERE LEAP_AUTH_ID = @p0 AND Campaign_Id = 4 AND Dialed = 0", id));
         Assert.True(Count("SELECT COUNT(*) FROM File_1_Master WHERE File_Name = @p0", DateTime.Now.ToString("yyyyddMM") + ".ei") >= 1);
         Assert.Equal(1, Count("SELECT COUNT(*) FROM INDIAMART_LOG WHERE LEAP_AUTH_ID = @p0 AND Response = 'Success' AND Response_For = 'update'", id));
 
-        var bad = await b.Send(HttpMethod.Post, "insertrecord.aspx", Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Lead("X-1", "12ab", "0"), Lead("X-2", "9876500300", null) }), "text/plain");
+        var bad = await b.Send(HttpMethod.Post, "insertrecord.aspx", Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Lead("X-1", "12ab", "0"), Lead("X-2", "9876500300", null) }), "application/json");
         Assert.StartsWith("Invalid Phone No.[", bad);
         var entries = JArray.Parse(bad.Substring("Invalid Phone No.".Length));
         Assert.Equal("Failed", (string)entries[1]["responseType"]);
         Assert.Contains("Object reference", (string)entries[1]["response"]);
 
-        Assert.Contains("ConnectionString", await b.Send(HttpMethod.Post, "insertrecord.aspx", "", "text/plain"));
+        Assert.Contains("ConnectionString", await b.Send(HttpMethod.Post, "insertrecord.aspx", "", "application/json"));
     }
 
     [Fact]

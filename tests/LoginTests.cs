@@ -106,6 +106,9 @@ public class LoginTests
         var b = await Admin("newuser", "new123");
         Assert.EndsWith("Login.aspx?Module=admin&Action=changepassword", b.Url.ToString());
         Assert.Contains("pnlChangePassword", b.Html);
+        await b.Click("imgBtnSave", ("txtOldPassword", "new123"), ("txtNewPassword", "new456"));
+        Assert.EndsWith("/Login.aspx", b.Url.ToString());
+        Assert.EndsWith("Admin/Default.aspx?PageName=AboutUs.aspx", (await Admin("newuser", "new456")).Url.ToString());
 
         b = await Admin("tl1", "tl123");
         await b.Get("Login.aspx?Module=admin&Action=changepassword");

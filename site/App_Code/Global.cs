@@ -14,6 +14,12 @@ public class Global : HttpApplication
         SqlDependency.Start(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
     }
 
+    // Mono's ScriptModule takes every application/json POST to a page as a page-method call, even one that names no method (insertrecord.aspx).
+    protected void Application_BeginRequest(object sender, EventArgs e)
+    {
+        if (Request.PathInfo.Length == 0 && Convert.ToString(Request.ContentType).StartsWith("application/json", StringComparison.OrdinalIgnoreCase)) Request.ContentType = "text/plain";
+    }
+
     protected void Application_End(object sender, EventArgs e)
     {
         SqlDependency.Stop(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString);
