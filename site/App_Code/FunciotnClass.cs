@@ -92,35 +92,67 @@ public class FunciotnClass
     }
 
     /// <summary>
-    /// Retries while SQL Server returns error 1205 (deadlock victim); a NULL or missing result
-    /// becomes an empty string.
+    /// A NULL or missing result becomes an empty string.
     /// </summary>
     public string ExecuteScalarString(string sqlString)
     {
-        bool flag = false;
-        string retval = null;
+        return Execute(sqlString, null, cmd => { cmd.CommandTimeout = 0; return Convert.ToString(cmd.ExecuteScalar()); });
+    }
 
+    /// <summary>
+    /// A NULL result converts to 0.
+    /// </summary>
+    public int ExecuteScalar(string sqlString)
+    {
+        return Execute(sqlString, null, cmd => Convert.ToInt32(cmd.ExecuteScalar()));
+    }
+
+    /// <summary>
+    /// Runs a statement with its values as parameters; returns the first column of the first row,
+    /// or null when there is none.
+    /// </summary>
+    public object ExecuteScalarWithParameters(string sqlString, Dictionary<string, object> parameters)
+    {
+        return Execute(sqlString, parameters, cmd => cmd.ExecuteScalar());
+    }
+
+    /// <summary>
+    /// Executes a statement and returns the number of rows affected.
+    /// </summary>
+    public int ExecuteCommand(string sqlString)
+    {
+        return Execute(sqlString, null, cmd => cmd.ExecuteNonQuery());
+    }
+
+    /// <summary>
+    /// Runs the statement on the connection field and retries it while SQL Server returns error
+    /// 1205 (deadlock victim), after a random 1–5 seconds; any other error is wrapped and rethrown.
+    /// </summary>
+    private T Execute<T>(string sqlString, Dictionary<string, object> parameters, Func<SqlCommand, T> run)
+    {
         Random randomproc = new Random();
-        while (!(flag))
+        while (true)
         {
             try
             {
                 this.OpenConnection();
                 command = new SqlCommand(sqlString, con);
-                command.CommandTimeout = 0;
-                retval = Convert.ToString(command.ExecuteScalar());
-                flag = true;
+                if (parameters != null)
+                {
+                    foreach (KeyValuePair<string, object> parameter in parameters)
+                    {
+                        command.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
+                    }
+                }
+                return run(command);
             }
             catch (SqlException err)
             {
-                if (err.Number == 1205)
-                {
-                    System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
-                }
-                else
+                if (err.Number != 1205)
                 {
                     throw new Exception("Database Error: " + err.Message + " IN " + sqlString, err);
                 }
+                System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
             }
             catch (Exception err)
             {
@@ -132,126 +164,6 @@ public class FunciotnClass
                 this.CloseConnection();
             }
         }
-        return retval;
-    }
-
-    /// <summary>
-    /// Same deadlock retry as ExecuteScalarString. A NULL result converts to 0.
-    /// </summary>
-    public int ExecuteScalar(string sqlString)
-    {
-        bool flag = false;
-        int retval = -1;
-        Random randomproc = new Random();
-        while (!(flag))
-        {
-            try
-            {
-                this.OpenConnection();
-                command = new SqlCommand(sqlString, con);
-                retval = Convert.ToInt32(command.ExecuteScalar());
-                flag = true;
-            }
-            catch (SqlException err)
-            {
-                if (err.Number == 1205)
-                {
-                    System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
-                }
-                else
-                {
-                    throw new Exception("Database Error: " + err.Message + " " + sqlString, err);
-                }
-            }
-            catch (Exception err)
-            {
-                throw new Exception("Application Error: " + err.Message + " " + sqlString, err);
-            }
-            finally
-            {
-                if (command != null) command.Dispose();
-                this.CloseConnection();
-            }
-        }
-        return retval;
-    }
-
-    /// <summary>
-    /// Runs a statement with its values as parameters, with the same deadlock retry; returns the
-    /// first column of the first row, or null when there is none.
-    /// </summary>
-    public object ExecuteScalarWithParameters(string sqlString, Dictionary<string, object> parameters)
-    {
-        Random randomproc = new Random();
-        while (true)
-        {
-            try
-            {
-                using (SqlConnection connection = new SqlConnection(sConnectionString))
-                using (SqlCommand cmd = new SqlCommand(sqlString, connection))
-                {
-                    foreach (KeyValuePair<string, object> parameter in parameters)
-                    {
-                        cmd.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
-                    }
-                    connection.Open();
-                    return cmd.ExecuteScalar();
-                }
-            }
-            catch (SqlException err)
-            {
-                if (err.Number != 1205)
-                {
-                    throw new Exception("Database Error: " + err.Message + " " + sqlString, err);
-                }
-                System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
-            }
-            catch (Exception err)
-            {
-                throw new Exception("Application Error: " + err.Message + " " + sqlString, err);
-            }
-        }
-    }
-
-    /// <summary>
-    /// Executes a statement and returns the number of rows affected.
-    /// </summary>
-    public int ExecuteCommand(string sqlString)
-    {
-        bool flag = false;
-        int retval = -1;
-        Random randomproc = new Random();
-        while (!(flag))
-        {
-            try
-            {
-                this.OpenConnection();
-                command = new SqlCommand(sqlString, con);
-                retval = Convert.ToInt32(command.ExecuteNonQuery());
-                flag = true;
-            }
-            catch (SqlException err)
-            {
-                if (err.Number == 1205)
-                {
-                    System.Threading.Thread.Sleep(randomproc.Next(1000, 5000));
-                }
-                else
-                {
-                    throw new Exception("Database Error : " + err.Message + " in " + sqlString, err);
-                }
-            }
-            catch (Exception err)
-            {
-                throw new Exception("Application Error : " + err.Message + " in " + sqlString, err);
-            }
-            finally
-            {
-                if (command != null) command.Dispose();
-                this.CloseConnection();
-            }
-        }
-        return retval;
     }
 
     /// <summary>
