@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Web;
 using System.Web.Security;
@@ -334,7 +335,7 @@ public partial class Login : MyDataPage
                 return;
             }
         }
-        if (FunctionClassObj.ExecuteScalar("SELECT Count(Agent_Name) FROM Admin_Extention_Master WHERE Agent_Name LIKE '%" + txtUserName.Text.Replace("'", "").Trim() + "%' AND Extention_No = '" + SqlText(ddlExtention.SelectedValue) + "'") > 0)
+        if (FunctionClassObj.ExecuteScalar("SELECT Count(Agent_Name) FROM Admin_Extention_Master WHERE Agent_Name = '" + txtUserName.Text.Replace("'", "").Trim() + "' AND Extention_No = '" + SqlText(ddlExtention.SelectedValue) + "'") > 0)
         {
             DisplayMessage(txtUserName.Text + " already logged and using this Extension No.!");                
             return;
@@ -648,7 +649,7 @@ public partial class Login : MyDataPage
                     Response.Redirect("Login.aspx?Module=admin&Action=changepassword", true);
                 }
 
-                if (Authenticate_with_active_directory.Checked && !FunctionClassObj.ValidateUserWithActiveDirectory(AdminUserName.Text))
+                if (Authenticate_with_active_directory.Checked && !FunctionClassObj.ValidateUserWithActiveDirectory(AdminUserName.Text, AdminPassword.Text))
                 {
                     DisplayMessage("Validation fail on domain server");
                     ScriptManager.RegisterClientScriptBlock(Page, GetType(), "set", "Viewdiv('adminclick',2);", true);
@@ -777,11 +778,14 @@ public partial class Login : MyDataPage
         if (Convert.ToString(Request.QueryString["Module"]) == "agent")
         {
             Id = Convert.ToString(Session["Agent_Name"].ToString());
-            if (FunctionClassObj.ExecuteScalar("SELECT Count(Agent_Name) FROM Admin_Agent_Master WHERE Agent_Name = '" + Id + "' AND Agent_Pwd = '" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim()) + "'") > 0)
+            // The name goes as a parameter; both passwords are hashed without apostrophes, as the login hashes them.
+            Dictionary<string, object> agentParameters = new Dictionary<string, object> { { "@Agent_Name", Id },
+                { "@Old_Pwd", FunctionClassObj.GetHash(txtOldPassword.Text.Trim().Replace("'", "")) }, { "@New_Pwd", FunctionClassObj.GetHash(txtNewPassword.Text.Trim().Replace("'", "")) } };
+            if (FunctionClassObj.ExecuteScalar("SELECT Count(Agent_Name) FROM Admin_Agent_Master WHERE Agent_Name = @Agent_Name AND Agent_Pwd = @Old_Pwd", agentParameters) > 0)
             {
                 if (Convert.ToBoolean(FunctionClassObj.ExecuteScalarString("SELECT isNull(Is_Previous_Pwd_Agent,'False') FROM Company_Setup")))
                 {                    
-                    if (FunctionClassObj.ExecuteScalar("SELECT Count(Login_Id) FROM Password_Log WHERE Login_Id = '" + Id + "' AND Password = '" + FunctionClassObj.GetHash(txtNewPassword.Text.Trim()) + "'") > 0)
+                    if (FunctionClassObj.ExecuteScalar("SELECT Count(Login_Id) FROM Password_Log WHERE Login_Id = @Agent_Name AND Password = @New_Pwd", agentParameters) > 0)
                     {
                         lblMessage.Text = "You can not use your any of last Passwords.";
                         Div1.Visible = true;
@@ -790,9 +794,9 @@ public partial class Login : MyDataPage
                     }
                 }
 
-                if (FunctionClassObj.ExecuteCommand("UPDATE Admin_Agent_Master SET Agent_Pwd = '" + FunctionClassObj.GetHash(txtNewPassword.Text.Trim().Replace("'","")) + "',Pwd_Change_On = GETDATE() WHERE Agent_Name = '" + Id + "' AND Agent_Pwd = '"+ FunctionClassObj.GetHash(txtOldPassword.Text.Trim()) + "'") > 0)
+                if (FunctionClassObj.ExecuteCommand("UPDATE Admin_Agent_Master SET Agent_Pwd = @New_Pwd,Pwd_Change_On = GETDATE() WHERE Agent_Name = @Agent_Name AND Agent_Pwd = @Old_Pwd", agentParameters) > 0)
                 {
-                    FunctionClassObj.ExecuteCommand("INSERT INTO Password_Log Values(GETDATE(),'" + Id + "','" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim()) + "')");
+                    FunctionClassObj.ExecuteCommand("INSERT INTO Password_Log Values(GETDATE(),@Agent_Name,@Old_Pwd)", agentParameters);
                     Session["Agent_Name"] = null;
                     Response.Redirect("Login.aspx");
                 }
@@ -813,11 +817,11 @@ public partial class Login : MyDataPage
         else if (Convert.ToString(Request.QueryString["Module"]) == "admin")
         {
             Id = Convert.ToString(Session["UserId"].ToString());
-            if (FunctionClassObj.ExecuteScalar("SELECT Count(User_Id) FROM User_Master WHERE User_Id = '" + Id + "' AND User_Pwd = '" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim()) + "'") > 0)
+            if (FunctionClassObj.ExecuteScalar("SELECT Count(User_Id) FROM User_Master WHERE User_Id = '" + Id + "' AND User_Pwd = '" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim().Replace("'", "")) + "'") > 0)
             {
                 if (Convert.ToBoolean(FunctionClassObj.ExecuteScalarString("SELECT isNull(Is_Previous_Pwd_Admin,'False') FROM Company_Setup")))
                 {
-                    if (FunctionClassObj.ExecuteScalar("SELECT Count(Login_Id) FROM Password_Log WHERE Login_Id = '" + Id + "' AND Password = '" + FunctionClassObj.GetHash(txtNewPassword.Text.Trim()) + "'") > 0)
+                    if (FunctionClassObj.ExecuteScalar("SELECT Count(Login_Id) FROM Password_Log WHERE Login_Id = '" + Id + "' AND Password = '" + FunctionClassObj.GetHash(txtNewPassword.Text.Trim().Replace("'", "")) + "'") > 0)
                     {
                         lblMessage.Text = "You can not use your last Passwords.";
                         Div1.Visible = true;
@@ -826,9 +830,9 @@ public partial class Login : MyDataPage
                     }
                 }
 
-                if (FunctionClassObj.ExecuteCommand("UPDATE User_Master SET User_Pwd = '" + FunctionClassObj.GetHash(txtNewPassword.Text.Trim().Replace("'", "")) + "',Pwd_Change_On = GETDATE() WHERE User_Id = '" + Id + "' AND User_Pwd = '" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim()) + "'") > 0)
+                if (FunctionClassObj.ExecuteCommand("UPDATE User_Master SET User_Pwd = '" + FunctionClassObj.GetHash(txtNewPassword.Text.Trim().Replace("'", "")) + "',Pwd_Change_On = GETDATE() WHERE User_Id = '" + Id + "' AND User_Pwd = '" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim().Replace("'", "")) + "'") > 0)
                 {
-                    FunctionClassObj.ExecuteCommand("INSERT INTO Password_Log Values(GETDATE(),'" + Id + "','" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim()) + "')");
+                    FunctionClassObj.ExecuteCommand("INSERT INTO Password_Log Values(GETDATE(),'" + Id + "','" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim().Replace("'", "")) + "')");
                     Session["UserId"] = null;
                     Response.Redirect("Login.aspx");
                 }
@@ -1037,8 +1041,9 @@ public partial class Login : MyDataPage
                 DisplayMessage("Either agent name not exists or is not active.");
             }
         }
-        catch
+        catch (Exception ex)
         {
+            DisplayMessage("Error : " + ex.Message);
         }
     }
     protected void ddlExtention_SelectedIndexChanged(object sender, EventArgs e)

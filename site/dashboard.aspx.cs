@@ -23,8 +23,7 @@ public partial class Dashboard : MyDataPage
             DataTable dt2 = FunctionClassObj.GetData("exec get_QA_Dashboard_week '" + Session["Agent_Name"].ToString().Replace("'", "''") + "' ");
             grdDashboard2.DataSource = dt2;
             grdDashboard2.DataBind();
-            // PID must be in session whenever Agent_Name is, or ToString throws here.
-            gvAgentDial.DataSource = FunctionClassObj.GetData("exec QA_AgentDashboard '" + Session["PID"].ToString().Replace("'", "''") + "','" + Session["Agent_Name"].ToString().Replace("'", "''") + "'");
+            gvAgentDial.DataSource = FunctionClassObj.GetData("exec QA_AgentDashboard '" + Convert.ToString(Session["PID"]).Replace("'", "''") + "','" + Convert.ToString(Session["Agent_Name"]).Replace("'", "''") + "'");
             gvAgentDial.DataBind();
         }
     }
@@ -39,8 +38,8 @@ public partial class Dashboard : MyDataPage
     protected void btnRefresh_Click(object sender, EventArgs e)
     {
         // Only the dial grid is rebound. It sits in the UpdatePanel, so the score grids stay as
-        // they are.
-        gvAgentDial.DataSource = FunctionClassObj.GetData("exec QA_AgentDashboard '" + Session["PID"].ToString().Replace("'", "''") + "','" + Session["Agent_Name"].ToString().Replace("'", "''") + "'");
+        // they are. Without an agent in session it binds empty.
+        gvAgentDial.DataSource = FunctionClassObj.GetData("exec QA_AgentDashboard '" + Convert.ToString(Session["PID"]).Replace("'", "''") + "','" + Convert.ToString(Session["Agent_Name"]).Replace("'", "''") + "'");
         gvAgentDial.DataBind();
     }
 }

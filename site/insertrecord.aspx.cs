@@ -24,6 +24,7 @@ public partial class Radiate_InsertRecord : MyDataPage
     private String PrimarkyKeyValue = "";
     string strLEAP_AUTH_ID = "";
     string sFileId = "1";
+    string sFileIdConnection = null;
 
     List<clsResponse> ObjRresponse = new List<clsResponse>();
     protected void Page_Load(object sender, EventArgs e)
@@ -118,10 +119,12 @@ public partial class Radiate_InsertRecord : MyDataPage
                             if (objAPiResponse[i].Primary_Mobile == "")
                             {
                                 Response.Write("Primary_Mobile Required");
+                                throw new Exception("Primary_Mobile Required");
                             }
                             else if (FunctionClassObj.IsPhoneNo(objAPiResponse[i].Primary_Mobile) == false)
                             {
                                 Response.Write("Invalid Phone No.");
+                                throw new Exception("Invalid Phone No.");
                             }
                             else
                             {
@@ -154,11 +157,9 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 #region FileId
 
                                 string sSaveFileId;
-                                // The file id is fetched only for the first record and reused for
-                                // the rest. It comes from whichever database record 0 was sent to.
-                                // If record 0 fails validation, sFileId keeps its previous value
-                                // ("1" on a fresh page).
-                                if (i == 0)
+                                // The file id is fetched from the database this record goes to, and
+                                // reused while the following records go to the same one.
+                                if (KBA_CON != sFileIdConnection)
                                 {
                                     // The file id is returned from either branch: the existing
                                     // row's File_Id, or the Scope_Identity of the newly inserted
@@ -175,6 +176,7 @@ public partial class Radiate_InsertRecord : MyDataPage
 
                                     //Check Exist or not..
                                     sFileId = ExecuteScalarString(KBA_CON, sSaveFileId);
+                                    sFileIdConnection = KBA_CON;
                                 }
                                 #endregion
 
@@ -197,10 +199,10 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 int iMasterId = Convert.ToInt32(this.ExecuteScalarWithParameters(KBA_CON, "SELECT master_id FROM Process_" + Pid + "_Master WHERE " + PrimaryKey + "= @PrimaryKeyValue",
                                     new Dictionary<string, object> { { "@PrimaryKeyValue", PrimarkyKeyValue } }));
 
-                                // The flag is true when no master row matched the LEAP_AUTH_ID. It
+                                // The flag is true when a master row matched the LEAP_AUTH_ID. It
                                 // decides whether the UPDATE branch is appended, and it decides
                                 // the "update"/"insert" label in the response.
-                                if (iMasterId <= 0)
+                                if (iMasterId > 0)
                                 {
                                     UpdateExistingMasterData = true;
                                 }
@@ -209,14 +211,14 @@ public partial class Radiate_InsertRecord : MyDataPage
                                     UpdateExistingMasterData = false;
                                 }
 
-                                // CallBackDateTime is a page field. A record with an empty value
-                                // keeps the value left by an earlier record. A null value passes
-                                // this test and is stored as "", not as DBNull.
+                                // Each record has its own callback time. An empty or missing value
+                                // stays null and is stored as DBNull.
+                                CallBackDateTime = null;
                                 if (objAPiResponse[i].CallBackDateTime != "")
                                 {
 
 
-                                    CallBackDateTime = objAPiResponse[i].CallBackDateTime ?? "";
+                                    CallBackDateTime = objAPiResponse[i].CallBackDateTime;
 
                                 }
 
@@ -272,8 +274,7 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 //Uploading In Database
                                 sSaveInMPS = sSaveInMPS + "SELECT @Master_Id";
                                 // Values taken from the posted record are sent as parameters. A
-                                // null property passed through AddWithValue is not converted to
-                                // DBNull here.
+                                // null property is sent as DBNull.
                                 Dictionary<string, object> masterParameters = new Dictionary<string, object>
                                 {
                                     { "@PhoneNo", sPhoneNo },
@@ -296,9 +297,8 @@ public partial class Radiate_InsertRecord : MyDataPage
 
 
                             }
-                            // A success entry is added even when validation failed above. In that
-                            // case the validation text is written to the response ahead of the
-                            // JSON list.
+                            // A record that failed validation above is reported through the catch
+                            // below as Failed, its validation text written ahead of the JSON list.
                             clsResponse objRsponse = new clsResponse();
                             objRsponse.response = "Success";
                             objRsponse.responseType = UpdateExistingMasterData == true ? "update" : "insert";
@@ -348,9 +348,12 @@ public partial class Radiate_InsertRecord : MyDataPage
             }
             finally
             {
-                // Log rows go to the database chosen for the last record, or to KBA_CON as "" when
-                // none was chosen. Entries with any null field are not logged. An exception thrown
-                // here leaves the finally block before the JSON is written.
+                // Log rows go to the database chosen for the last record, or to ConnectionString
+                // when none was chosen. Entries with any null field are not logged.
+                if (KBA_CON == "")
+                {
+                    KBA_CON = System.Configuration.ConfigurationManager.ConnectionStrings["ConnectionString"].ToString();
+                }
                 for (int i = 0; i < ObjRresponse.Count; i++)
                 {
                     if (ObjRresponse[i].LEAP_AUTH_ID != null && ObjRresponse[i].response != null && ObjRresponse[i].responseType != null)
@@ -544,7 +547,7 @@ public partial class Radiate_InsertRecord : MyDataPage
             }
             finally
             {
-                command.Dispose();
+                if (command != null) command.Dispose();
                 this.CloseConnection();
             }
         }
@@ -567,7 +570,7 @@ public partial class Radiate_InsertRecord : MyDataPage
                 {
                     foreach (KeyValuePair<string, object> parameter in parameters)
                     {
-                        cmd.Parameters.AddWithValue(parameter.Key, parameter.Value);
+                        cmd.Parameters.AddWithValue(parameter.Key, parameter.Value ?? DBNull.Value);
                     }
                     connection.Open();
                     // Returns null when the statement produces no result set, for example an
@@ -625,7 +628,7 @@ public partial class Radiate_InsertRecord : MyDataPage
             }
             finally
             {
-                command.Dispose();
+                if (command != null) command.Dispose();
                 this.CloseConnection();
             }
         }
@@ -677,7 +680,7 @@ public partial class Radiate_InsertRecord : MyDataPage
             }
             finally
             {
-                command.Dispose();
+                if (command != null) command.Dispose();
                 this.CloseConnection();
             }
         }

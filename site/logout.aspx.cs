@@ -25,9 +25,7 @@ public partial class LogOut : System.Web.UI.Page, IRequiresSessionState
             }
             mydatapage.UpdateCRMState("Logout"); 
 
-            // Throws NullReferenceException when Agent_Name is missing, which skips every step
-            // below through the empty catch.
-            Session["Agent_Name"].ToString();
+            Convert.ToString(Session["Agent_Name"]);
 
             Session["Agent_Name"] = null;
 

@@ -38,9 +38,11 @@ public class ApiTests
     [Fact]
     public async Task DashboardIsEmptyWithoutAgentAndProceduresScoreTheAgent()
     {
-        var html = await new Browser().Get("dashboard.aspx");
+        var b = new Browser();
+        var html = await b.Get("dashboard.aspx");
         Assert.Contains("btnRefresh", html);
         Assert.DoesNotContain("<table", html);
+        Assert.Contains("id=\"btnRefresh\"", await b.Post(("btnRefresh", "Refresh")));
         Assert.Equal(3, Convert.ToInt32(Db.Table("EXEC GET_QA_DASHBOARD @p0", "agent1").Rows[0]["Audits"]));
         Assert.InRange(Convert.ToInt32(Db.Table("EXEC get_QA_Dashboard_Month @p0", "agent1").Rows[0]["Audits"]), 1, 2);
         var dial = Db.Table("EXEC QA_AgentDashboard '1', @p0", "agent1");
@@ -64,19 +66,29 @@ public class ApiTests
         string id = "T-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         var body = Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Lead(id, "919812345678", "1"), Lead("LA-1001", "9876500201", "0") });
         var answer = JArray.Parse(await b.Send(HttpMethod.Post, "insertrecord.aspx", body, "application/json"));
-        Assert.Equal(new[] { "Success|update|" + id, "Success|insert|LA-1001" }, answer.Select(r => r["response"] + "|" + r["responseType"] + "|" + r["LEAP_AUTH_ID"]));
+        Assert.Equal(new[] { "Success|insert|" + id, "Success|update|LA-1001" }, answer.Select(r => r["response"] + "|" + r["responseType"] + "|" + r["LEAP_AUTH_ID"]));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Process_1_Master WHERE LEAP_AUTH_ID = @p0 AND Phone_No = '9812345678' AND USER_NAME = 'Asha'", id));
+        Assert.Equal(1, Count("SELECT COUNT(*) FROM Process_1_Master WHERE LEAP_AUTH_ID = 'LA-1001' AND TITLE = 'Tiles'"));
         Assert.Equal(1, Count("SELECT COUNT(*) FROM Campaign_1_Mapping JOIN Process_1_Master ON master_id = Customer_Id WHERE LEAP_AUTH_ID = @p0 AND Campaign_Id = 4 AND Dialed = 0", id));
         Assert.True(Count("SELECT COUNT(*) FROM File_1_Master WHERE File_Name = @p0", DateTime.Now.ToString("yyyyddMM") + ".ei") >= 1);
-        Assert.Equal(1, Count("SELECT COUNT(*) FROM INDIAMART_LOG WHERE LEAP_AUTH_ID = @p0 AND Response = 'Success' AND Response_For = 'update'", id));
+        Assert.Equal(1, Count("SELECT COUNT(*) FROM INDIAMART_LOG WHERE LEAP_AUTH_ID = @p0 AND Response = 'Success' AND Response_For = 'insert'", id));
 
-        var bad = await b.Send(HttpMethod.Post, "insertrecord.aspx", Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Lead("X-1", "12ab", "0"), Lead("X-2", "9876500300", null) }), "application/json");
+        // After a record that fails validation: a lead with no title and a callback, then one without a callback.
+        var withCallback = JObject.FromObject(Lead(id + "-3", "9876500301", "0"));
+        withCallback.Remove("TITLE");
+        withCallback["CallBackDateTime"] = "2026-12-20 10:00";
+        var bad = await b.Send(HttpMethod.Post, "insertrecord.aspx", Newtonsoft.Json.JsonConvert.SerializeObject(new object[] { Lead("X-1", "12ab", "0"), withCallback, Lead(id + "-4", "9876500302", "0"), Lead("X-2", "9876500300", null) }), "application/json");
         Assert.StartsWith("Invalid Phone No.[", bad);
         var entries = JArray.Parse(bad.Substring("Invalid Phone No.".Length));
-        Assert.Equal("Failed", (string)entries[1]["responseType"]);
-        Assert.Contains("Object reference", (string)entries[1]["response"]);
+        Assert.Equal(new[] { "Failed", "insert", "insert", "Failed" }, entries.Select(e => (string)e["responseType"]));
+        Assert.Equal("Invalid Phone No.", (string)entries[0]["response"]);
+        Assert.Contains("Object reference", (string)entries[3]["response"]);
+        string mapping = "SELECT COUNT(*) FROM Campaign_1_Mapping JOIN Process_1_Master ON master_id = Customer_Id JOIN File_1_Master ON File_1_Master.File_Id = Campaign_1_Mapping.File_Id WHERE LEAP_AUTH_ID = @p0 AND File_Name = @p1";
+        Assert.Equal(1, Count(mapping + " AND Call_Again_Time IS NOT NULL AND TITLE IS NULL", id + "-3", DateTime.Now.ToString("yyyyddMM") + ".ei"));
+        Assert.Equal(1, Count(mapping + " AND Call_Again_Time IS NULL", id + "-4", DateTime.Now.ToString("yyyyddMM") + ".ei"));
 
-        Assert.Contains("ConnectionString", await b.Send(HttpMethod.Post, "insertrecord.aspx", "", "application/json"));
+        var empty = JArray.Parse(await b.Send(HttpMethod.Post, "insertrecord.aspx", "", "application/json"));
+        Assert.Equal("No data Post", (string)Assert.Single(empty)["response"]);
     }
 
     [Fact]
@@ -85,10 +97,9 @@ public class ApiTests
         var b = new Browser();
         string run = Random.Shared.Next(1000000, 9999999).ToString();
         var generic = await b.Get("Evladex_phoneonsmsapi.aspx?PhoneNo=98" + run + "1&SMS=Hello&CDate=15/12/2026&CTime=10:00");
-        Assert.StartsWith("SUCCESS<Root>", generic);
-        Assert.Contains("<Message>Hello</Message>", generic);
-        Assert.Contains("<TemplateID>11</TemplateID>", await b.Get("Evladex_phoneonsmsapi.aspx?PhoneNo=98" + run + "2&SMS=11&CDate=15/12/2026&CTime=10:00"));
-        Assert.Contains("<paraValue>15/12/2026</paraValue>", await b.Get("Evladex_phoneonsmsapi.aspx?PhoneNo=98" + run + "3&SMS=5&CDate=15/12/2026&CTime=10:00"));
+        Assert.Equal("SUCCESS", generic);
+        Assert.Equal("SUCCESS", await b.Get("Evladex_phoneonsmsapi.aspx?PhoneNo=98" + run + "2&SMS=11&CDate=15/12/2026&CTime=10:00"));
+        Assert.Equal("SUCCESS", await b.Get("Evladex_phoneonsmsapi.aspx?PhoneNo=98" + run + "3&SMS=5&CDate=15/12/2026&CTime=10:00"));
         foreach (var phone in new[] { "98" + run + "1", "98" + run + "2", "98" + run + "3" })
             Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM PhoneOn_SMS_Log WHERE Phone_No = @p0 AND Response LIKE '%<PhoneNo>' + @p0 + '</PhoneNo>%'", phone)));
 

@@ -49,6 +49,11 @@ public class HubTests
 
         var callback = agent.WaitFor((m, a) => m == "RecieveNotification" && (string)a[0] == "CallBack");
         Assert.Equal("9876500011", (string)JObject.Parse((string)callback[1])["CB_PhoneNo"]);
+
+        // With no ACD campaigns on the extension, the agent gets its state instead.
+        Db.Execute("DELETE FROM Extention_ACD WHERE Extention_No = '1005'");
+        try { agent.WaitFor((m, a) => m == "RecieveNotification" && (string)a[0] == "Idle"); }
+        finally { Db.Execute("INSERT INTO Extention_ACD (Extention_No, Campaign_Id, ACD_Code, Pause_extention) VALUES ('1005', 1, '5001', 0)"); }
     }
 
     [Fact]

@@ -92,6 +92,7 @@ public class LoginTests
         Assert.Contains("Please check Wrong User Name or Password !!", (await Admin("qamanager", "wrong")).Html);
         Assert.Contains("You are not allowed to login on this computer !!", (await Admin("remoteuser", "remote123")).Html);
         Assert.Contains("Validation fail on domain server", (await Admin("auditor2", "audit123", true)).Html);
+        Assert.Contains("Validation fail on domain server", (await Admin("tl2", "wrong", true)).Html);
         Assert.EndsWith("Admin/Default.aspx?PageName=AboutUs.aspx", (await Admin("tl2", "tl123", true)).Url.ToString());
 
         var b = await Admin("qamanager", "qa123");
@@ -130,8 +131,10 @@ public class LoginTests
     [Fact]
     public async Task LogoutReturnsToLogin()
     {
-        var b = new Browser();
+        var b = await Admin("tl2", "tl123");
         await b.Get("logout.aspx");
+        Assert.EndsWith("/Login.aspx", b.Url.ToString());
+        await b.Get("Admin/Default.aspx");
         Assert.EndsWith("/Login.aspx", b.Url.ToString());
     }
 

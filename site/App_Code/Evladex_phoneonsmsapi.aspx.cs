@@ -124,7 +124,7 @@ public class Evladex_phoneonsmsapi : System.Web.UI.Page
                         output = streamReader.ReadToEnd();
                     }
 
-                    Response.Write("SUCCESS" + XML); // If Message is sucessfully send i.e Request code goes well then we send the success , we log the response of the message . If it goes wrong ,  
+                    Response.Write("SUCCESS"); // If Message is sucessfully send i.e Request code goes well then we send the success , we log the response of the message . If it goes wrong ,  
                 #endregion
                 // If The request failed we keep the error response and log that . 
                 #region Try Catch
@@ -141,6 +141,7 @@ public class Evladex_phoneonsmsapi : System.Web.UI.Page
                             }
                         }
                     }
+                    Response.Write("FAIL");
                 }
                 catch (Exception ex)
                 {

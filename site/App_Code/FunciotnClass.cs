@@ -102,9 +102,9 @@ public class FunciotnClass
     /// <summary>
     /// A NULL result converts to 0.
     /// </summary>
-    public int ExecuteScalar(string sqlString)
+    public int ExecuteScalar(string sqlString, Dictionary<string, object> parameters = null)
     {
-        return Execute(sqlString, null, cmd => Convert.ToInt32(cmd.ExecuteScalar()));
+        return Execute(sqlString, parameters, cmd => Convert.ToInt32(cmd.ExecuteScalar()));
     }
 
     /// <summary>
@@ -119,9 +119,9 @@ public class FunciotnClass
     /// <summary>
     /// Executes a statement and returns the number of rows affected.
     /// </summary>
-    public int ExecuteCommand(string sqlString)
+    public int ExecuteCommand(string sqlString, Dictionary<string, object> parameters = null)
     {
-        return Execute(sqlString, null, cmd => cmd.ExecuteNonQuery());
+        return Execute(sqlString, parameters, cmd => cmd.ExecuteNonQuery());
     }
 
     /// <summary>
@@ -325,11 +325,11 @@ public class FunciotnClass
     // closes, which ends the whole site's process.
 
     /// <summary>
-    /// True when the directory that Company_Setup names knows the user.
+    /// True when the directory that Company_Setup names knows the user and takes the password.
     /// </summary>
-    public bool ValidateUserWithActiveDirectory(string UserName)
+    public bool ValidateUserWithActiveDirectory(string UserName, string Password)
     {
-        return DomainUser(UserName, null);
+        return AuthincateAgentWithActiveDirectory(UserName, Password);
     }
 
     /// <summary>
@@ -343,8 +343,8 @@ public class FunciotnClass
     /// <summary>
     /// Binds to the directory at Domain_Server_IP (host[:port]) as the service account
     /// CN=Domain_Server_User_Name directly under the domain Domain_Controller_Name (crm.local:
-    /// DC=crm,DC=local), and searches the domain for the account name (sAMAccountName). With a
-    /// password, it then binds as the user found. False when the directory cannot be asked.
+    /// DC=crm,DC=local), and searches the domain for the account name (sAMAccountName), then binds
+    /// as the user found with the password. False when the directory cannot be asked.
     /// </summary>
     private bool DomainUser(string UserName, string Password)
     {
@@ -374,7 +374,7 @@ public class FunciotnClass
                         userDn = Encoding.UTF8.GetString(BerRead(new MemoryStream(response), out nameTag));
                     }
                 } while (tag != 0x65);
-                return userDn != null && (Password == null || LdapBind(stream, 3, userDn, Password));
+                return userDn != null && LdapBind(stream, 3, userDn, Password);
             }
         }
         catch (Exception)

@@ -41,6 +41,8 @@ public class ReadFromSql : Hub
         // Hook up the Elapsed event for the timer. 
         timer.Elapsed += ATimer_Elapsed;
         timer.Interval = 1000;
+        // One tick at a time: ATimer_Elapsed starts the timer again when it is done.
+        timer.AutoReset = false;
         timer.Enabled = true;
     }
 
@@ -82,13 +84,14 @@ public class ReadFromSql : Hub
                                 context.Clients.Client(dt.Rows[i]["Connection_Id"].ToString()).receiveTime(DateTime.Now.ToString("dd MMMM , yyyy hh : mm : ss tt"), dt.Rows[i]["BREAKTime"].ToString(), dt.Rows[i]["StateTime"].ToString(), dt.Rows[i]["Admin_notification"].ToString(), dt.Rows[i]["notification_Sender"].ToString());
                                 if (dt.Rows[i]["Admin_notification"].ToString() != "")
                                 {
+                                    // Only the notification sent here is cleared, not one written since.
                                     if (ExtentionData == "")
                                     {
-                                        ExtentionData += "'" + EscapeSql(dt.Rows[i]["Extention_No"].ToString()) + "'";
+                                        ExtentionData += "(Extention_No='" + EscapeSql(dt.Rows[i]["Extention_No"].ToString()) + "' AND Admin_notification='" + EscapeSql(dt.Rows[i]["Admin_notification"].ToString()) + "')";
                                     }
                                     else
                                     {
-                                        ExtentionData += ",'" + EscapeSql(dt.Rows[i]["Extention_No"].ToString()) + "'";
+                                        ExtentionData += " OR (Extention_No='" + EscapeSql(dt.Rows[i]["Extention_No"].ToString()) + "' AND Admin_notification='" + EscapeSql(dt.Rows[i]["Admin_notification"].ToString()) + "')";
                                     }
                                 }
                                 if (dt.Rows[i]["CRM_State"].ToString() != "Break")
@@ -104,7 +107,7 @@ public class ReadFromSql : Hub
                                             if (FunctionClassObj.StringToInt(dt.Rows[i]["Call_back_Interval_Time"].ToString()) < FunctionClassObj.StringToInt(dt.Rows[i]["sTime"].ToString()))
                                             {
                                                 string PId = (from row in FunctionClassObj.GetData("SELECT Campaign_Id FROM Extention_ACD WHERE Extention_No='" + EscapeSql(dt.Rows[i]["Extention_No"].ToString()) + "'").AsEnumerable()
-                                                              select row["Campaign_Id"].ToString()).Aggregate((s1, s2) => s1 + "," + s2);
+                                                              select row["Campaign_Id"].ToString()).Aggregate("0", (s1, s2) => s1 + "," + s2);
                                                 DataTable dttt = FunctionClassObj.GetData("getCallBack @ProcessId = '" + EscapeSql(Convert.ToString(dt.Rows[i]["PId"].ToString())) + "',@CampaignId = '" + EscapeSql(PId) + "',@AgentName = '" + EscapeSql(dt.Rows[i]["Agent_Name"].ToString()) + "'");
                                                 if (dttt.Rows.Count > 0)
                                                 {
@@ -160,13 +163,17 @@ public class ReadFromSql : Hub
                 }
                 if (ExtentionData != "")
                 {
-                    FunctionClassObj.ExecuteCommand("UPDATE ADMIN_EXTENTION_MASTER SET Admin_notification=NULL,notification_Sender=null WHERE Extention_No IN(" + ExtentionData + ")");
+                    FunctionClassObj.ExecuteCommand("UPDATE ADMIN_EXTENTION_MASTER SET Admin_notification=NULL,notification_Sender=null WHERE " + ExtentionData);
                 }
             }
         }
         catch
         {
 
+        }
+        finally
+        {
+            ((System.Timers.Timer)sender).Start();
         }
     }
 
