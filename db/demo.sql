@@ -1,5 +1,5 @@
 -- Demo rows for trying the CRM and for the tests (loaded after schema.sql into both databases).
--- Passwords (stored as upper-case hex SHA-256 of the UTF-8 text, as FunciotnClass.GetHash makes them):
+-- Passwords (stored as upper-case hex SHA-256 of the UTF-8 text, as FunctionClass.GetHash makes them):
 --   agents agent1..agent5: agent123 (agent5 disabled)
 --   users: admin/admin123 (User_Id 1), qamanager/qa123 (Quality Manager), tl1, tl2/tl123 (team leads),
 --   auditor1, auditor2/audit123 (auditors), remoteuser/remote123 (only on computer CC-PC-07),

@@ -13,7 +13,7 @@ public partial class LogOut : System.Web.UI.Page, IRequiresSessionState
     {
         try
         {
-            FunciotnClass objFunc = new FunciotnClass();
+            FunctionClass objFunc = new FunctionClass();
             MyDataPage mydatapage = new MyDataPage();
 
             // Only processes whose Use_Easygo flag is 1 notify the IVR service; a NULL flag counts

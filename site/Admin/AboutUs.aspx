@@ -1,6 +1,6 @@
 <%@ Page Language="C#" %>
 <script runat="server">
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
 
     protected string RegistrationState()
     {

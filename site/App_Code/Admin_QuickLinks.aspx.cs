@@ -15,7 +15,7 @@ public partial class Admin_QuickLinks : System.Web.UI.Page
     /// <summary>
     /// Every page request builds its own helper instance; it is not shared between requests.
     /// </summary>
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
 
     protected void Page_Load(object sender, EventArgs e)
     {

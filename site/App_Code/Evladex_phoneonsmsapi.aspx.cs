@@ -15,7 +15,7 @@ public class Evladex_phoneonsmsapi : System.Web.UI.Page
     
     string UserName = "YOUR_PHONON_USER"; // UserName for PhoneOn
     string APIPwd = "YOUR_PHONON_API_PASSWORD"; // APIPassword for PhoneOn
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
 
     protected void Page_Load(object sender, EventArgs e)
     {

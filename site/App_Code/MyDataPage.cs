@@ -10,7 +10,7 @@ using System.Web.SessionState;
 /// </summary>
 public class MyDataPage : GetIPAddress
 {
-    public FunciotnClass FunctionClassObj = new FunciotnClass();
+    public FunctionClass FunctionClassObj = new FunctionClass();
     public DataTable dtTemp;
 
     public string RequestingComputer()

@@ -4,7 +4,7 @@ using System.Web;
 public class _Default : System.Web.UI.Page  {
     public string sPageName = string.Empty;
 
-    FunciotnClass FunciotnClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     
 	protected void Page_Load(object sender, EventArgs e) {
         if (Session["UserId"] == null || Convert.ToString(Request.QueryString["Status"]) == "Logout") {
@@ -29,7 +29,7 @@ public class _Default : System.Web.UI.Page  {
 			sPageName = "QuickLinks.aspx";
 		}
 
-        this.Title = FunciotnClassObj.SoftwareVersion() + " : Customer Support System : By " + FunciotnClassObj.DevelopedBy();
+        this.Title = FunctionClassObj.SoftwareVersion() + " : Customer Support System : By " + FunctionClassObj.DevelopedBy();
 	}
 
 	/// <summary>

@@ -97,7 +97,7 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
         string user = "0";
         Qa_Default2 MyClass = new Qa_Default2();
         DataSet MyDataSet = new DataSet();
-        FunciotnClass functionclass = new FunciotnClass();
+        FunctionClass functionclass = new FunctionClass();
         try
         {
             if (HttpContext.Current.Session != null)
@@ -168,7 +168,7 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
     {
         Qa_Default2 MyClass = new Qa_Default2();
         DataSet MyDataSet = new DataSet();
-        FunciotnClass functionclass = new FunciotnClass();
+        FunctionClass functionclass = new FunctionClass();
         try
         {
             // Four SELECTs run as one batch, so the DataSet holds four tables in this order:

@@ -16,7 +16,7 @@ using Newtonsoft.Json;
 /// The pages' helper: data on the ConnectionString database, list binding, conversions, password
 /// hashes, the directory (LDAP) and the copy's registration.
 /// </summary>
-public class FunciotnClass
+public class FunctionClass
 {
     private string sConnectionString = ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString;
     private SqlCommand command;
