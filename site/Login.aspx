@@ -43,7 +43,7 @@
             <ul>
                 <li>Agent name <asp:TextBox ID="txtUserName" runat="server" AutoPostBack="true" OnTextChanged="txtUserName_TextChanged" /></li>
                 <li>Password <asp:TextBox ID="txtPassword" runat="server" TextMode="Password" /></li>
-                <li id="liExention" runat="server"><asp:Label ID="lblExtention" runat="server" Text="Extension" />
+                <li id="liExtention" runat="server"><asp:Label ID="lblExtention" runat="server" Text="Extension" />
                     <asp:DropDownList ID="ddlExtention" runat="server" AutoPostBack="true" OnSelectedIndexChanged="ddlExtention_SelectedIndexChanged" />
                     <asp:CompareValidator ID="CompareValidatorExtension" runat="server" ControlToValidate="ddlExtention" Operator="NotEqual"
                         ValueToCompare="--Select--" ErrorMessage="Select extension" Enabled="false" ValidationGroup="agent" /></li>

@@ -186,7 +186,7 @@ public partial class Login : MyDataPage
                                     {
                                         foreach (ListItem li in ddlCampaign.Items)
                                         {
-                                            if(li.Value.ToString() == dr[0].ToString())
+                                            if(li.Value == dr[0].ToString())
                                             {
                                                 li.Selected = true;
                                             }
@@ -227,7 +227,7 @@ public partial class Login : MyDataPage
                                 ddlExtention.Enabled = true;
                             }
                         }
-                        checkMultiSelectCamapign();
+                        checkMultiSelectCampaign();
                     }
                     else
                     {
@@ -246,7 +246,7 @@ public partial class Login : MyDataPage
 
             Title = Title + FunctionClassObj.SoftwareVersion() + " Developed By " + FunctionClassObj.DevelopedBy() + " Registered To " + Convert.ToString(Session["CompanyName"]);
 
-            checkMultiSelectCamapign();
+            checkMultiSelectCampaign();
         }
         catch (Exception ex)
         {
@@ -258,27 +258,27 @@ public partial class Login : MyDataPage
         if(FunctionClassObj.ExecuteScalar("SELECT ISNULL(Use_Easygo,0) FROM Process WHERE PID=" + FunctionClassObj.StringToInt(ddlProcess.SelectedValue)) == 1)
         {
             //EasyGoIVR
-            string responceResult = easygoivrObj.CallEasyGoIVRAPI(Convert.ToString(Session["Extention_No"]), FunctionClassObj.ExecuteScalarString("SELECT campaign_Name FROM Campaign_Master WHERE Campaign_Id = " + Session["CampaignId"].ToString()), "login", ddlProcess.SelectedValue);
-            if (!responceResult.Contains("success") && !responceResult.Contains("Already Login"))
+            string responseResult = easygoivrObj.CallEasyGoIVRAPI(Convert.ToString(Session["Extention_No"]), FunctionClassObj.ExecuteScalarString("SELECT campaign_Name FROM Campaign_Master WHERE Campaign_Id = " + Session["CampaignId"].ToString()), "login", ddlProcess.SelectedValue);
+            if (!responseResult.Contains("success") && !responseResult.Contains("Already Login"))
             {
-                DisplayMessage("EasyGo:" + responceResult);
+                DisplayMessage("EasyGo:" + responseResult);
                 return false;
             }
         }
         FormsAuthentication.RedirectFromLoginPage(txtUserName.Text, false);
         FunctionClassObj.ExecuteCommand("UPDATE Admin_Extention_Master SET Agent_Name='" + SqlText(Session["Agent_Name"]) + "',Campaign_Id='" + SqlText(Session["CampaignId"]) + "',TL_Name='" + SqlText(sTLName) + "',Caller_Id=NULL,Called_No = NULL,Log_In_Time=GETDATE(),Last_Time=GETDATE(),State_Time=GETDATE(),PBX_Login=1,SrNo=0,Manual_On=0,Take_Next_Call=0 WHERE Extention_No = '" + SqlText(Session["Extention_No"]) + "'");
         FunctionClassObj.ExecuteCommand("DELETE Extention_ACD WHERE Extention_No = '" + SqlText(Session["Extention_No"]) + "'");
-        string lstCamapignId = "0";
+        string lstCampaignId = "0";
         foreach (ListItem li in ddlCampaign.Items)
         {
             if(li.Selected)
             {
-                lstCamapignId += "," + FunctionClassObj.StringToInt(li.Value);
+                lstCampaignId += "," + FunctionClassObj.StringToInt(li.Value);
             }
         }
-        Session["lstCamapignId"] = lstCamapignId;
+        Session["lstCamapignId"] = lstCampaignId;
 
-        FunctionClassObj.ExecuteCommand("INSERT INTO Extention_ACD(Extention_No,Campaign_Id,ACD_Code)(SELECT '" + SqlText(Session["Extention_No"]) + "',Campaign_Id,ACD_Code FROM Campaign_Master WHERE ACD_Code IS NOT NULL AND ACD_Code != '0' AND Campaign_Id IN (" + lstCamapignId + "))");
+        FunctionClassObj.ExecuteCommand("INSERT INTO Extention_ACD(Extention_No,Campaign_Id,ACD_Code)(SELECT '" + SqlText(Session["Extention_No"]) + "',Campaign_Id,ACD_Code FROM Campaign_Master WHERE ACD_Code IS NOT NULL AND ACD_Code != '0' AND Campaign_Id IN (" + lstCampaignId + "))");
 
         foreach (ListItem li in ddlCampaign.Items)
         {
@@ -300,16 +300,16 @@ public partial class Login : MyDataPage
     }
     public DataTable GetCID()
     {
-        string lstCamapignId = "0";
+        string lstCampaignId = "0";
         foreach (ListItem li in ddlCampaign.Items)
         {
             if (li.Selected)
             {
-                lstCamapignId += "," + FunctionClassObj.StringToInt(li.Value);
+                lstCampaignId += "," + FunctionClassObj.StringToInt(li.Value);
             }
         }
 
-        return FunctionClassObj.GetData("SELECT TOP 1 Campaign_Id,Campaign_Name FROM Campaign_master Where Process_id=" + FunctionClassObj.StringToInt(ddlProcess.SelectedValue) + " AND Campaign_id IN(" + lstCamapignId + ")");        
+        return FunctionClassObj.GetData("SELECT TOP 1 Campaign_Id,Campaign_Name FROM Campaign_master Where Process_id=" + FunctionClassObj.StringToInt(ddlProcess.SelectedValue) + " AND Campaign_id IN(" + lstCampaignId + ")");        
     }
     public bool LoginWithCampaignTime(out string LoginTime)
     {
@@ -357,7 +357,7 @@ public partial class Login : MyDataPage
                 {
                     foreach (DataRow dr in dtAgentCampaign.Rows)
                     {
-                        if (li.Value.ToString() == dr[0].ToString())
+                        if (li.Value == dr[0].ToString())
                         {
                             matchFound = true;
                         }
@@ -365,7 +365,7 @@ public partial class Login : MyDataPage
 
                     if (!matchFound)
                     {
-                        DisplayMessage("You are not allowed to login in the " + li.Value.ToString() + " campaign!");
+                        DisplayMessage("You are not allowed to login in the " + li.Value + " campaign!");
                         return;
                     }
                 }
@@ -395,7 +395,7 @@ public partial class Login : MyDataPage
         }
         if (dt.Rows.Count > 0)
         {
-            if(Authenticate_with_active_directory.Checked && !FunctionClassObj.AuthincateAgentWithActiveDirectory(txtUserName.Text, txtPassword.Text))
+            if(Authenticate_with_active_directory.Checked && !FunctionClassObj.AuthenticateAgentWithActiveDirectory(txtUserName.Text, txtPassword.Text))
             {
                 DisplayMessage("Authincation fail on domain server");
                 return;
@@ -777,7 +777,7 @@ public partial class Login : MyDataPage
         string Id;
         if (Convert.ToString(Request.QueryString["Module"]) == "agent")
         {
-            Id = Convert.ToString(Session["Agent_Name"].ToString());
+            Id = Session["Agent_Name"].ToString();
             // The name goes as a parameter; both passwords are hashed without apostrophes, as the login hashes them.
             Dictionary<string, object> agentParameters = new Dictionary<string, object> { { "@Agent_Name", Id },
                 { "@Old_Pwd", FunctionClassObj.GetHash(txtOldPassword.Text.Trim().Replace("'", "")) }, { "@New_Pwd", FunctionClassObj.GetHash(txtNewPassword.Text.Trim().Replace("'", "")) } };
@@ -816,7 +816,7 @@ public partial class Login : MyDataPage
         }
         else if (Convert.ToString(Request.QueryString["Module"]) == "admin")
         {
-            Id = Convert.ToString(Session["UserId"].ToString());
+            Id = Session["UserId"].ToString();
             if (FunctionClassObj.ExecuteScalar("SELECT Count(User_Id) FROM User_Master WHERE User_Id = '" + Id + "' AND User_Pwd = '" + FunctionClassObj.GetHash(txtOldPassword.Text.Trim().Replace("'", "")) + "'") > 0)
             {
                 if (Convert.ToBoolean(FunctionClassObj.ExecuteScalarString("SELECT isNull(Is_Previous_Pwd_Admin,'False') FROM Company_Setup")))
@@ -868,7 +868,7 @@ public partial class Login : MyDataPage
             {
                 foreach (ListItem li in ddlCampaign.Items)
                 {
-                    if (li.Value.ToString() == dr[0].ToString())
+                    if (li.Value == dr[0].ToString())
                     {
                         li.Selected = true;
                     }
@@ -885,7 +885,7 @@ public partial class Login : MyDataPage
             ddlCampaign.Enabled = true;
         }
 
-        checkMultiSelectCamapign();
+        checkMultiSelectCampaign();
     }
     protected void txtUserName_TextChanged(object sender, EventArgs e)
     {
@@ -936,7 +936,7 @@ public partial class Login : MyDataPage
                         {
                             foreach (ListItem li in ddlCampaign.Items)
                             {
-                                if (li.Value.ToString() == dr[0].ToString())
+                                if (li.Value == dr[0].ToString())
                                 {
                                     li.Selected = true;
                                 }
@@ -980,7 +980,7 @@ public partial class Login : MyDataPage
                     FunctionClassObj.BindDropDown(ref ddlExtention, "SELECT Extention_No,Extention_No Ext_No From Admin_Extention_Master Where pid > 0 AND (Computer_Name ='' or Computer_Name ='0' or Computer_Name IS NULL) Order By Extention_No");
                     ddlExtention.Enabled = true;
                 }
-                checkMultiSelectCamapign();
+                checkMultiSelectCampaign();
 
                 if (ddlExtention.SelectedIndex <= 0)
                 {
@@ -1002,11 +1002,11 @@ public partial class Login : MyDataPage
 
                 if (!ddlExtention.Enabled)
                 {
-                    liExention.Style.Add("display", "none");
+                    liExtention.Style.Add("display", "none");
                 }
                 else
                 {
-                    liExention.Style.Add("display", "block");
+                    liExtention.Style.Add("display", "block");
                     ddlExtention.Focus();
                 }
 
@@ -1071,7 +1071,7 @@ public partial class Login : MyDataPage
             ddlProcess.Enabled = true;
         }
 
-        checkMultiSelectCamapign();
+        checkMultiSelectCampaign();
 
         if (ddlCampaign.SelectedIndex > 0)
         {
@@ -1082,7 +1082,7 @@ public partial class Login : MyDataPage
             ddlCampaign.Enabled = true;
         }
     }
-    public void checkMultiSelectCamapign()
+    public void checkMultiSelectCampaign()
     {
         if (FunctionClassObj.ExecuteScalar("SELECT COUNT(IsMulti_ACD_Login) FROM Process WHERE IsMulti_ACD_Login = 1 AND Pid = '" + FunctionClassObj.StringToInt(ddlProcess.SelectedValue) + "'") > 0)
         {

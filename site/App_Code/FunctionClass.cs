@@ -329,13 +329,13 @@ public class FunctionClass
     /// </summary>
     public bool ValidateUserWithActiveDirectory(string UserName, string Password)
     {
-        return AuthincateAgentWithActiveDirectory(UserName, Password);
+        return AuthenticateAgentWithActiveDirectory(UserName, Password);
     }
 
     /// <summary>
     /// True when the directory knows the user and takes the password (an empty one never).
     /// </summary>
-    public bool AuthincateAgentWithActiveDirectory(string UserName, string Password)
+    public bool AuthenticateAgentWithActiveDirectory(string UserName, string Password)
     {
         return !string.IsNullOrEmpty(Password) && DomainUser(UserName, Password);
     }
