@@ -31,7 +31,7 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
     /// Starting status code. FetchReport and BindDropdown always overwrite it before it is
     /// returned.
     /// </summary>
-    private string reponse = "202";
+    private string response = "202";
 
     protected new System.Web.Profile.DefaultProfile Profile
     {
@@ -97,12 +97,10 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
         string user = "0";
         Qa_Default2 MyClass = new Qa_Default2();
         DataSet MyDataSet = new DataSet();
-        FunctionClass functionclass = new FunctionClass();
         try
         {
             if (HttpContext.Current.Session != null)
             {
-                var s = HttpContext.Current.Session["UserId"].ToString();
                 user = HttpContext.Current.Session["UserId"].ToString();
             }
 
@@ -154,13 +152,13 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
             MyDataSet = MyClass.GetDataSet("exec " + sp_name + " '" + SqlText(tlid) + "','" + SqlText(agentid) + "','" + SqlText(qaid) + "','" + SqlText(from) + "','" + SqlText(to) + "','" + SqlText(reporttype) + "','" + SqlText(Process_id) + "','" + SqlText(user) + "'");
             // "101" signals success. On failure the full exception text replaces it as the message
             // instead of a fixed code.
-            MyClass.reponse = "101";
+            MyClass.response = "101";
         }
         catch (Exception ex)
         {
-            MyClass.reponse = ex.ToString();
+            MyClass.response = ex.ToString();
         }
-        return Resposne(MyClass.reponse, MyDataSet);
+        return JsonResponse(MyClass.response, MyDataSet);
     }
 
     [WebMethod(EnableSession = true)]
@@ -168,7 +166,6 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
     {
         Qa_Default2 MyClass = new Qa_Default2();
         DataSet MyDataSet = new DataSet();
-        FunctionClass functionclass = new FunctionClass();
         try
         {
             // Four SELECTs run as one batch, so the DataSet holds four tables in this order:
@@ -182,15 +179,15 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
                                                         join Process pd on Process_Rights_Group_Rights.Process_Id = pd.pid
                                                         where Group_Name = 'Quality Manager' ");
             // "101" marks success for the caller.
-            MyClass.reponse = "101";
+            MyClass.response = "101";
         }
         catch (Exception)
         {
             // On any failure the caller gets "404" with whatever data was filled before the error,
             // with no detail.
-            MyClass.reponse = "404";
+            MyClass.response = "404";
         }
-        return Resposne(MyClass.reponse, MyDataSet);
+        return JsonResponse(MyClass.response, MyDataSet);
     }
     #endregion
     private class JSON_Response
@@ -202,7 +199,7 @@ public class Qa_Default2 : MyDataPage, IRequiresSessionState
     /// Wraps a status message and a DataSet into one JSON object. Each table is serialized as an
     /// array of row objects keyed by table name.
     /// </summary>
-    private static string Resposne(string message, DataSet ds)
+    private static string JsonResponse(string message, DataSet ds)
     {
         var Response = new JSON_Response();
         try
