@@ -21,12 +21,12 @@ public partial class Radiate_InsertRecord : MyDataPage
     private string CallBackDateTime = null;
     bool UpdateExistingMasterData = true;
     private String PrimaryKey = "";
-    private String PrimarkyKeyValue = "";
+    private String PrimaryKeyValue = "";
     string strLEAP_AUTH_ID = "";
     string sFileId = "1";
     string sFileIdConnection = null;
 
-    List<clsResponse> ObjRresponse = new List<clsResponse>();
+    List<clsResponse> ObjResponse = new List<clsResponse>();
     protected void Page_Load(object sender, EventArgs e)
     {
         if (Application["S1"] == null)
@@ -43,15 +43,15 @@ public partial class Radiate_InsertRecord : MyDataPage
         {
             try
             {
-                String DataToPrint = "";
+                String PostedData = "";
 
                 using (StreamReader inputStream = new StreamReader(Request.InputStream))
                 {
-                    DataToPrint = inputStream.ReadToEnd();
+                    PostedData = inputStream.ReadToEnd();
                 }
-                if (DataToPrint != "")
+                if (PostedData != "")
                 {
-                    List<APIRecord> objAPiResponse = (List<APIRecord>)JsonConvert.DeserializeObject(DataToPrint, (typeof(List<APIRecord>)));
+                    List<APIRecord> objAPIRecords = JsonConvert.DeserializeObject<List<APIRecord>>(PostedData);
 
                     string sConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["ConnectionString"].ToString();
                     string sConnectionString1 = System.Configuration.ConfigurationManager.ConnectionStrings["ConnectionString1"].ToString();
@@ -83,7 +83,7 @@ public partial class Radiate_InsertRecord : MyDataPage
                         }
                     }
 
-                    for (int i = 0; i < objAPiResponse.Count; i++)
+                    for (int i = 0; i < objAPIRecords.Count; i++)
                     {
                         #region HoliDay AutoAllocation ON/OFF
                         // Each record goes to whichever database has received fewer records so
@@ -113,15 +113,15 @@ public partial class Radiate_InsertRecord : MyDataPage
 
                         try
                         {
-                            strLEAP_AUTH_ID = objAPiResponse[i].LEAP_AUTH_ID;
+                            strLEAP_AUTH_ID = objAPIRecords[i].LEAP_AUTH_ID;
 
 
-                            if (objAPiResponse[i].Primary_Mobile == "")
+                            if (objAPIRecords[i].Primary_Mobile == "")
                             {
                                 Response.Write("Primary_Mobile Required");
                                 throw new Exception("Primary_Mobile Required");
                             }
-                            else if (FunctionClassObj.IsPhoneNo(objAPiResponse[i].Primary_Mobile) == false)
+                            else if (FunctionClassObj.IsPhoneNo(objAPIRecords[i].Primary_Mobile) == false)
                             {
                                 Response.Write("Invalid Phone No.");
                                 throw new Exception("Invalid Phone No.");
@@ -131,17 +131,17 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 // Numbers of 11 or more characters keep only their last 10. For
                                 // example, a 12-character "919876543210" becomes "9876543210".
                                 // Shorter numbers are stored unchanged.
-                                if (objAPiResponse[i].Primary_Mobile.Length < 11)
+                                if (objAPIRecords[i].Primary_Mobile.Length < 11)
                                 {
-                                    sPhoneNo = objAPiResponse[i].Primary_Mobile;
+                                    sPhoneNo = objAPIRecords[i].Primary_Mobile;
                                 }
                                 else
                                 {
-                                    sPhoneNo = FunctionClassObj.SubString(objAPiResponse[i].Primary_Mobile, objAPiResponse[i].Primary_Mobile.Length - 10, 10);
+                                    sPhoneNo = FunctionClassObj.SubString(objAPIRecords[i].Primary_Mobile, objAPIRecords[i].Primary_Mobile.Length - 10, 10);
                                 }
 
 
-                                string SSaveServiceName = "External Interface";
+                                string sSaveServiceName = "External Interface";
                                 #region Type Of Lead
                                 string sSaveLeadType = "External Interface";
                                 #endregion
@@ -149,7 +149,7 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 sSaveLeadType = "External API";
 
                                 PrimaryKey = "LEAP_AUTH_ID";
-                                PrimarkyKeyValue = strLEAP_AUTH_ID ?? "";
+                                PrimaryKeyValue = strLEAP_AUTH_ID ?? "";
 
                                 // The format puts day before month ("yyyyddMM"), so each calendar
                                 // day maps to one file name per database.
@@ -184,11 +184,11 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 // Any other value keeps the Cid left by the previous record, or
                                 // "1" for the first. A null SKILL_GROUP throws here, and the
                                 // record is reported as Failed.
-                                if (objAPiResponse[i].SKILL_GROUP.Replace("'", "''") == "1")
+                                if (objAPIRecords[i].SKILL_GROUP.Replace("'", "''") == "1")
                                 {
                                     this.Cid = "4";
                                 }
-                                else if (objAPiResponse[i].SKILL_GROUP.Replace("'", "''") == "0")
+                                else if (objAPIRecords[i].SKILL_GROUP.Replace("'", "''") == "0")
                                 {
                                     this.Cid = "1";
                                 }
@@ -197,7 +197,7 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 // A missing row makes ExecuteScalar return null, and
                                 // Convert.ToInt32 turns null into 0.
                                 int iMasterId = Convert.ToInt32(this.ExecuteScalarWithParameters(KBA_CON, "SELECT master_id FROM Process_" + Pid + "_Master WHERE " + PrimaryKey + "= @PrimaryKeyValue",
-                                    new Dictionary<string, object> { { "@PrimaryKeyValue", PrimarkyKeyValue } }));
+                                    new Dictionary<string, object> { { "@PrimaryKeyValue", PrimaryKeyValue } }));
 
                                 // The flag is true when a master row matched the LEAP_AUTH_ID. It
                                 // decides whether the UPDATE branch is appended, and it decides
@@ -214,11 +214,11 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 // Each record has its own callback time. An empty or missing value
                                 // stays null and is stored as DBNull.
                                 CallBackDateTime = null;
-                                if (objAPiResponse[i].CallBackDateTime != "")
+                                if (objAPIRecords[i].CallBackDateTime != "")
                                 {
 
 
-                                    CallBackDateTime = objAPiResponse[i].CallBackDateTime;
+                                    CallBackDateTime = objAPIRecords[i].CallBackDateTime;
 
                                 }
 
@@ -234,7 +234,7 @@ public partial class Radiate_InsertRecord : MyDataPage
 
                                 string sSaveInMasterString = sSaveInMaster +
 
-                                ") VALUES(GETDATE(),'" + SSaveServiceName + "',@PhoneNo," + SAN_DNC + ",@UserName" +
+                                ") VALUES(GETDATE(),'" + sSaveServiceName + "',@PhoneNo," + SAN_DNC + ",@UserName" +
                                                ",@Title,@Description" +
                                                 ",@LeapAuthId,@GlusrUsrId" +
                                                 ",@SMobile,@SecondaryMobile" +
@@ -249,7 +249,7 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 if (UpdateExistingMasterData)
                                 {
                                     sSaveInMasterString += " ELSE " +
-                                    " BEGIN UPDATE Process_" + Pid + "_Master SET SAN_FileName = '" + SSaveServiceName + "',SAN_InsertDate = GETDATE(),SAN_DNC = " + SAN_DNC + ",Phone_No=@PhoneNo" +
+                                    " BEGIN UPDATE Process_" + Pid + "_Master SET SAN_FileName = '" + sSaveServiceName + "',SAN_InsertDate = GETDATE(),SAN_DNC = " + SAN_DNC + ",Phone_No=@PhoneNo" +
                                                  ",USER_NAME=@UserName" +
                                                 ",TITLE=@Title,DESCRIPTION=@Description" +
                                                 ",LEAP_AUTH_ID=@LeapAuthId,GLUSR_USR_ID=@GlusrUsrId" +
@@ -278,16 +278,16 @@ public partial class Radiate_InsertRecord : MyDataPage
                                 Dictionary<string, object> masterParameters = new Dictionary<string, object>
                                 {
                                     { "@PhoneNo", sPhoneNo },
-                                    { "@UserName", objAPiResponse[i].USER_NAME },
-                                    { "@Title", objAPiResponse[i].TITLE },
-                                    { "@Description", objAPiResponse[i].DESCRIPTION },
-                                    { "@LeapAuthId", objAPiResponse[i].LEAP_AUTH_ID },
-                                    { "@GlusrUsrId", objAPiResponse[i].GLUSR_USR_ID },
-                                    { "@SMobile", objAPiResponse[i].S_Mobile },
-                                    { "@SecondaryMobile", objAPiResponse[i].Secondary_Mobile },
-                                    { "@LeadType", objAPiResponse[i].LEAD_TYPE },
-                                    { "@SkillGroup", objAPiResponse[i].SKILL_GROUP },
-                                    { "@PrimaryKeyValue", PrimarkyKeyValue },
+                                    { "@UserName", objAPIRecords[i].USER_NAME },
+                                    { "@Title", objAPIRecords[i].TITLE },
+                                    { "@Description", objAPIRecords[i].DESCRIPTION },
+                                    { "@LeapAuthId", objAPIRecords[i].LEAP_AUTH_ID },
+                                    { "@GlusrUsrId", objAPIRecords[i].GLUSR_USR_ID },
+                                    { "@SMobile", objAPIRecords[i].S_Mobile },
+                                    { "@SecondaryMobile", objAPIRecords[i].Secondary_Mobile },
+                                    { "@LeadType", objAPIRecords[i].LEAD_TYPE },
+                                    { "@SkillGroup", objAPIRecords[i].SKILL_GROUP },
+                                    { "@PrimaryKeyValue", PrimaryKeyValue },
                                     { "@CallBackDateTime", (object)CallBackDateTime ?? DBNull.Value }
                                 };
                                 // Every statement for one record runs in a single batch over one
@@ -299,24 +299,24 @@ public partial class Radiate_InsertRecord : MyDataPage
                             }
                             // A record that failed validation above is reported through the catch
                             // below as Failed, its validation text written ahead of the JSON list.
-                            clsResponse objRsponse = new clsResponse();
-                            objRsponse.response = "Success";
-                            objRsponse.responseType = UpdateExistingMasterData == true ? "update" : "insert";
+                            clsResponse objResponse = new clsResponse();
+                            objResponse.response = "Success";
+                            objResponse.responseType = UpdateExistingMasterData ? "update" : "insert";
                             // A null LEAP_AUTH_ID throws on Replace, and the record is then
                             // reported through the catch below as Failed.
-                            objRsponse.LEAP_AUTH_ID = objAPiResponse[i].LEAP_AUTH_ID.Replace("'", "");
-                            ObjRresponse.Add(objRsponse);
+                            objResponse.LEAP_AUTH_ID = objAPIRecords[i].LEAP_AUTH_ID.Replace("'", "");
+                            ObjResponse.Add(objResponse);
 
                         }
                         catch (Exception ex)
                         {
-                            clsResponse objRsponse = new clsResponse();
-                            objRsponse.response = ex.Message;
-                            objRsponse.responseType = "Failed";
+                            clsResponse objResponse = new clsResponse();
+                            objResponse.response = ex.Message;
+                            objResponse.responseType = "Failed";
                             // strLEAP_AUTH_ID was set at the start of this record's try block, so
                             // the failure is logged against this record.
-                            objRsponse.LEAP_AUTH_ID = strLEAP_AUTH_ID;
-                            ObjRresponse.Add(objRsponse);
+                            objResponse.LEAP_AUTH_ID = strLEAP_AUTH_ID;
+                            ObjResponse.Add(objResponse);
 
                         }
                     }
@@ -325,23 +325,23 @@ public partial class Radiate_InsertRecord : MyDataPage
 
                 // An empty body yields a single Failed entry with no LEAP_AUTH_ID from the current
                 // request.
-                if (DataToPrint == "")
+                if (PostedData == "")
                 {
-                    clsResponse objRsponse = new clsResponse();
-                    objRsponse.response = "No data Post";
-                    objRsponse.responseType = "Failed";
-                    objRsponse.LEAP_AUTH_ID = strLEAP_AUTH_ID;
-                    ObjRresponse.Add(objRsponse);
+                    clsResponse objResponse = new clsResponse();
+                    objResponse.response = "No data Post";
+                    objResponse.responseType = "Failed";
+                    objResponse.LEAP_AUTH_ID = strLEAP_AUTH_ID;
+                    ObjResponse.Add(objResponse);
                 }
 
             }
             catch (Exception ex)
             {
-                clsResponse objRsponse = new clsResponse();
-                objRsponse.response = "failed :" + ex.Message;
-                objRsponse.responseType = "Failed";
-                objRsponse.LEAP_AUTH_ID = strLEAP_AUTH_ID;
-                ObjRresponse.Add(objRsponse);
+                clsResponse objResponse = new clsResponse();
+                objResponse.response = "failed :" + ex.Message;
+                objResponse.responseType = "Failed";
+                objResponse.LEAP_AUTH_ID = strLEAP_AUTH_ID;
+                ObjResponse.Add(objResponse);
 
 
 
@@ -354,22 +354,22 @@ public partial class Radiate_InsertRecord : MyDataPage
                 {
                     KBA_CON = System.Configuration.ConfigurationManager.ConnectionStrings["ConnectionString"].ToString();
                 }
-                for (int i = 0; i < ObjRresponse.Count; i++)
+                for (int i = 0; i < ObjResponse.Count; i++)
                 {
-                    if (ObjRresponse[i].LEAP_AUTH_ID != null && ObjRresponse[i].response != null && ObjRresponse[i].responseType != null)
+                    if (ObjResponse[i].LEAP_AUTH_ID != null && ObjResponse[i].response != null && ObjResponse[i].responseType != null)
                     {
                         ExecuteScalarWithParameters(KBA_CON, "INSERT INTO INDIAMART_LOG(Log_Date,LEAP_AUTH_ID,Response,Response_For)VALUES(GETDATE(),@LeapAuthId,@Response,@ResponseFor)",
                     new Dictionary<string, object>
                     {
-                        { "@LeapAuthId", ObjRresponse[i].LEAP_AUTH_ID },
-                        { "@Response", ObjRresponse[i].response.Replace("'", "") },
-                        { "@ResponseFor", ObjRresponse[i].responseType.Replace("'", "") }
+                        { "@LeapAuthId", ObjResponse[i].LEAP_AUTH_ID },
+                        { "@Response", ObjResponse[i].response.Replace("'", "") },
+                        { "@ResponseFor", ObjResponse[i].responseType.Replace("'", "") }
                     });
                     }
                 }
                 // The list is always serialized, so the caller gets one entry per record plus any
                 // request-level failure.
-                Response.Write(JsonConvert.SerializeObject(ObjRresponse));
+                Response.Write(JsonConvert.SerializeObject(ObjResponse));
             }
 
         }
@@ -660,7 +660,7 @@ public partial class Radiate_InsertRecord : MyDataPage
                 this.OpenConnection(ConnectionString);
                 command = new SqlCommand(sqlString, con);
                 // Returns the affected-row count reported by ExecuteNonQuery.
-                retval = Convert.ToInt32(command.ExecuteNonQuery());
+                retval = command.ExecuteNonQuery();
                 flag = true;
             }
             catch (SqlException err)
