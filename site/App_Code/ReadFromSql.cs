@@ -30,7 +30,7 @@ public class ReadFromSql : Hub
     public void SendNotifications(string UserId)
     {
         string ConnectionId = Context.ConnectionId;
-        FunctionClassObj.ExecuteCommand("Update Admin_Extention_Master SET Connection_Id='" + EscapeSql(ConnectionId.ToString()) + "' WHERE Extention_No='" + EscapeSql(UserId) + "'");
+        FunctionClassObj.ExecuteCommand("Update Admin_Extention_Master SET Connection_Id='" + EscapeSql(ConnectionId) + "' WHERE Extention_No='" + EscapeSql(UserId) + "'");
     }
     #endregion
 
@@ -106,10 +106,10 @@ public class ReadFromSql : Hub
                                         {
                                             if (FunctionClassObj.StringToInt(dt.Rows[i]["Call_back_Interval_Time"].ToString()) < FunctionClassObj.StringToInt(dt.Rows[i]["sTime"].ToString()))
                                             {
-                                                string PId = (from row in FunctionClassObj.GetData("SELECT Campaign_Id FROM Extention_ACD WHERE Extention_No='" + EscapeSql(dt.Rows[i]["Extention_No"].ToString()) + "'").AsEnumerable()
+                                                string lstCampaignId = (from row in FunctionClassObj.GetData("SELECT Campaign_Id FROM Extention_ACD WHERE Extention_No='" + EscapeSql(dt.Rows[i]["Extention_No"].ToString()) + "'").AsEnumerable()
                                                               select row["Campaign_Id"].ToString()).Aggregate("0", (s1, s2) => s1 + "," + s2);
-                                                DataTable dttt = FunctionClassObj.GetData("getCallBack @ProcessId = '" + EscapeSql(Convert.ToString(dt.Rows[i]["PId"].ToString())) + "',@CampaignId = '" + EscapeSql(PId) + "',@AgentName = '" + EscapeSql(dt.Rows[i]["Agent_Name"].ToString()) + "'");
-                                                if (dttt.Rows.Count > 0)
+                                                DataTable dtCallBack = FunctionClassObj.GetData("getCallBack @ProcessId = '" + EscapeSql(dt.Rows[i]["PId"].ToString()) + "',@CampaignId = '" + EscapeSql(lstCampaignId) + "',@AgentName = '" + EscapeSql(dt.Rows[i]["Agent_Name"].ToString()) + "'");
+                                                if (dtCallBack.Rows.Count > 0)
                                                 {
                                                     if (FunctionClassObj.StringToBoolean(dt.Rows[i]["Allow_Callback_Reshedule"].ToString()))
                                                     {
@@ -117,11 +117,11 @@ public class ReadFromSql : Hub
                                                     }
                                                     else {
                                                         var obj = new {
-                                                            CB_PhoneNo = dttt.Rows[0]["Phone_No"].ToString(),
-                                                            CB_SR = dttt.Rows[0]["SrNo"].ToString(),
-                                                            CB_Call_Again_Type = dttt.Rows[0]["Call_Again_Type"].ToString(),
-                                                            CB_Call_Again_TimeArea = dttt.Rows[0]["Call_Again_PhoneNo"].ToString(),
-                                                            CB_MasterId = dttt.Rows[0]["master_id"].ToString()
+                                                            CB_PhoneNo = dtCallBack.Rows[0]["Phone_No"].ToString(),
+                                                            CB_SR = dtCallBack.Rows[0]["SrNo"].ToString(),
+                                                            CB_Call_Again_Type = dtCallBack.Rows[0]["Call_Again_Type"].ToString(),
+                                                            CB_Call_Again_TimeArea = dtCallBack.Rows[0]["Call_Again_PhoneNo"].ToString(),
+                                                            CB_MasterId = dtCallBack.Rows[0]["master_id"].ToString()
                                                         };
                                                         context.Clients.Client(dt.Rows[i]["Connection_Id"].ToString()).RecieveNotification("CallBack", Newtonsoft.Json.JsonConvert.SerializeObject(obj));
                                                     }
@@ -200,13 +200,11 @@ public class ReadFromSql : Hub
 
     public override Task OnDisconnected(bool stopCalled)
     {
-        string ConnectionId = Context.ConnectionId;
         return base.OnDisconnected(stopCalled);
     }
 
     public override Task OnConnected()
     {
-        string ConnectionId = Context.ConnectionId;
         return base.OnConnected();
     }
 
@@ -215,35 +213,35 @@ public class ReadFromSql : Hub
     /// </summary>
     public void SendNot()
     {
-        using (SqlConnection li = new SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString))
+        using (SqlConnection con = new SqlConnection(ConfigurationManager.ConnectionStrings["ConnectionString"].ConnectionString))
         {
             string query = "select Connection_Id,CRM_State,State_Time,Last_Time FROM [dbo].ADMIN_EXTENTION_MASTER where Agent_Name is not null";
-            li.Open();
-            using (SqlCommand cmd = new SqlCommand(query, li))
+            con.Open();
+            using (SqlCommand cmd = new SqlCommand(query, con))
             {
                 try
                 {
                     cmd.Notification = null;
-                    DataTable r = new DataTable();
-                    SqlDependency d = new SqlDependency(cmd);
-                    d.OnChange += Dependency_OnChange;
-                    if (li.State == ConnectionState.Closed)
-                        li.Open();
+                    DataTable dt = new DataTable();
+                    SqlDependency dependency = new SqlDependency(cmd);
+                    dependency.OnChange += Dependency_OnChange;
+                    if (con.State == ConnectionState.Closed)
+                        con.Open();
 
                     SqlDataReader Reader = cmd.ExecuteReader();
-                    r.Load(Reader);
-                    if (r.Rows.Count > 0)
+                    dt.Load(Reader);
+                    if (dt.Rows.Count > 0)
                     {
                         var context = GlobalHost.ConnectionManager.GetHubContext<ReadFromSql>();
-                        for (int i = 0; r.Rows.Count > i; i++)
+                        for (int i = 0; dt.Rows.Count > i; i++)
                         {
-                            if (r.Rows[i]["Connection_Id"].ToString() != "")
+                            if (dt.Rows[i]["Connection_Id"].ToString() != "")
                             {
-                                context.Clients.Client(r.Rows[i]["Connection_Id"].ToString()).receiveTime(DateTime.Now.ToString("dd MMMM , yyyy hh : mm : ss tt"), r.Rows[i]["Last_Time"].ToString());
+                                context.Clients.Client(dt.Rows[i]["Connection_Id"].ToString()).receiveTime(DateTime.Now.ToString("dd MMMM , yyyy hh : mm : ss tt"), dt.Rows[i]["Last_Time"].ToString());
                             }
                         }
                     }
-                    li.Close();
+                    con.Close();
                 }
                 catch (Exception ex)
                 {
@@ -296,10 +294,10 @@ public class ReadFromSql : Hub
                                 sender.Connect(IPAddress.Parse(ConfigurationManager.AppSettings["AsteriskHost"]), 5039);
                             }
                             bytesRec = sender.Receive(bytes);
-                            String responceMsg = Encoding.ASCII.GetString(bytes, 0, bytesRec);
-                            if (responceMsg.Trim() != "")
+                            String responseMsg = Encoding.ASCII.GetString(bytes, 0, bytesRec);
+                            if (responseMsg.Trim() != "")
                             {
-                                File.AppendAllText("D:\\asterisk" + DateTime.Now.ToString("ddMMyyyy") + ".txt", DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss") + " " + responceMsg);
+                                File.AppendAllText("D:\\asterisk" + DateTime.Now.ToString("ddMMyyyy") + ".txt", DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss") + " " + responseMsg);
                             }
                             else
                             {
