@@ -31,9 +31,9 @@ public partial class Dashboard : MyDataPage
     {
         // The sender must be a Button. Its ToolTip holds the phone number and its CommandArgument
         // holds the serial number.
-        Button eventHandler = (Button)sender;
-        Session["Phone_No"] = eventHandler.ToolTip;
-        Session["SrNo"] = eventHandler.CommandArgument.ToString();
+        Button button = (Button)sender;
+        Session["Phone_No"] = button.ToolTip;
+        Session["SrNo"] = button.CommandArgument;
     }
     protected void btnRefresh_Click(object sender, EventArgs e)
     {

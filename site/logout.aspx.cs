@@ -25,8 +25,6 @@ public partial class LogOut : System.Web.UI.Page, IRequiresSessionState
             }
             mydatapage.UpdateCRMState("Logout"); 
 
-            Convert.ToString(Session["Agent_Name"]);
-
             Session["Agent_Name"] = null;
 
             // Must run before Session.Abandon and RemoveAll, which would leave Extention_No null

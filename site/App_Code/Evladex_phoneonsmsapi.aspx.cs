@@ -146,7 +146,7 @@ public class Evladex_phoneonsmsapi : System.Web.UI.Page
                 catch (Exception ex)
                 {
 
-                    output = ex.Message.ToString();
+                    output = ex.Message;
                     Response.Write("FAIL");
 
                 }
