@@ -65,3 +65,15 @@ public static class Extention
         return returnValue;
     }
 }
+
+//Enum Of Http Method
+public enum Method
+{
+    /// <summary>
+    /// Names the HTTP verbs a request can use.
+    /// </summary>
+    POST,
+    GET,
+    PUT,
+    DELETE
+}
